@@ -1,0 +1,35 @@
+using System;
+using System.Text;
+using System.Runtime.InteropServices;
+using System.IO;
+
+namespace GARRILIX.SimPanel.API
+{
+    static class FilePath
+    {
+         [DllImport("shlwapi.dll", CharSet = CharSet.Auto)]
+        private static extern Boolean PathRelativePathTo([Out] StringBuilder pszPath, [In] String pszFrom, [In] UInt32 dwAttrFrom, [In] String pszTo, [In] UInt32 dwAttrTo);
+
+        public static String GetFullPath(String filePath1, String filepath2)
+        {
+            // Only paths containing ".\" are treated as relative, and they are joined to the
+            // folder of filePath1. Any other path is returned unchanged.
+            if (filepath2.Contains(@".\"))
+                return new FileInfo(filePath1).DirectoryName + @"\" + filepath2;
+            return filepath2;
+        }
+
+        public static String GetRelativePath(String filePath1, String filePath2)
+        {
+            // The buffer holds 260 characters, the classic MAX_PATH limit.
+            StringBuilder _Builder = new StringBuilder(260);
+            // Attribute value 0 tells the API to treat both paths as files, not directories.
+            UInt32 _FromType = 0;
+            UInt32 _ToType = 0;
+            Boolean _Succeeded = PathRelativePathTo(_Builder, filePath1, _FromType, filePath2, _ToType);
+            // If no relative path exists, for example when the files are on different drives, the
+            // absolute target is returned instead.
+            return _Succeeded ? _Builder.ToString() : filePath2;
+        }
+    }
+}
