@@ -317,6 +317,34 @@ namespace GARRILIX.Plcsim
 			}
 		}
 
+		/// <summary>
+		/// Connected is set by the scan mode report that continuous scan raises; a failed connect
+		/// drops the object so the next beat starts over.
+		/// </summary>
+		private void ProSimConnect()
+		{
+			lock (this)
+			{
+				try
+				{
+					if (m_prosim == null)
+					{
+						m_prosim = new spscomcl.S7ProSimClass();
+						m_prosim.ConnectionError += new spscomcl.ConnectionErrorEventHandler(m_prosim_ConnectionError);
+						m_prosim.ScanModeChanged += new spscomcl.ScanModeChangedEventHandler(m_prosim_ScanModeChanged);
+					}
+
+					m_prosimError = 0;
+					m_prosim.Connect(m_instanceNumber);
+					m_prosim.SetScanMode(spscomcl.ScanModeConstants.ContinuousScan);
+				}
+				catch
+				{
+					m_prosim = null;
+				}
+			}
+		}
+
 		private bool LifeBeat()
 		{
 			lock (this)
