@@ -3,12 +3,9 @@ using System.Security.Permissions;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 using System.Reflection;
-using GARRILIX.SimPanel.Classes.Base;
 using GARRILIX.SimPanel.COM;
 using GARRILIX.SimPanel.GUI;
 using GARRILIX.SimPanel.GUI.Controls.Base;
-using GARRILIX.SimPanel.GUI.Controls.Shared;
-using GARRILIX.SimPanel.Interop.Shared;
 
 namespace GARRILIX.SimPanel.XML
 {

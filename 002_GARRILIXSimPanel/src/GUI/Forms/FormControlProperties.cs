@@ -6,7 +6,7 @@ using System.Drawing;
 using GARRILIX.SimPanel.GUI.Controls;
 using GARRILIX.SimPanel.GUI.Controls.Base;
 using GARRILIX.SimPanel.PLC;
-using GARRILIX.SimPanel.xml;
+using GARRILIX.SimPanel.XML;
 
 namespace GARRILIX.SimPanel.GUI.Forms
 {

@@ -1194,7 +1194,10 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
         {
             // By default we use a very fast non-smoothing mode for background
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.None;
-            // The background uses the parent's ForeColor, so painting requires a parent.
+            // The background uses the parent's ForeColor, so painting requires a parent. Mono
+            // paints controls that have none yet (Windows keeps them hidden), so those are skipped.
+            if ( this.Parent == null )
+                return;
             e.Graphics.FillRectangle( new SolidBrush( this.Parent.ForeColor ) , this.ClientRectangle );
 
             // We use a higher-quality mode for drawing the control itself
