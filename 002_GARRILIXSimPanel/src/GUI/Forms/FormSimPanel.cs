@@ -3,8 +3,10 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
+using GARRILIX.SimPanel.COM;
 using GARRILIX.SimPanel.GUI.Controls;
 using GARRILIX.SimPanel.GUI.Controls.Base;
+using GARRILIX.SimPanel.PLC;
 
 namespace GARRILIX.SimPanel.GUI.Forms
 {
@@ -22,6 +24,8 @@ namespace GARRILIX.SimPanel.GUI.Forms
         private MenuStrip m_menuStrip;
         private FormStatusStrip m_statusStrip;
         private RootPanel m_rootPanel;
+        private ToolStripMenuItem m_menuRuntime;
+        private bool m_runtime = false;
         #endregion
 
         #region Constructor
@@ -43,11 +47,60 @@ namespace GARRILIX.SimPanel.GUI.Forms
         }
 
         /// <summary>
-        /// The editor is started without a project or with -edit.
+        /// The editor is started without a project or with -edit, and designs while no runtime runs.
         /// </summary>
         public bool DesignerMode
         {
-            get { return m_launchType == LaunchType.Unknown || m_launchType == LaunchType.Edit; }
+            get { return (m_launchType == LaunchType.Unknown || m_launchType == LaunchType.Edit) && !m_runtime; }
+        }
+        #endregion
+
+        #region Runtime
+        /// <summary>
+        /// The free edition runs at most Configuration.MaxRunnableControlsCount runnable controls.
+        /// </summary>
+        private void RuntimeStart()
+        {
+            int count = m_rootPanel.RunnableControlsCount;
+            if (count > Configuration.MaxRunnableControlsCount)
+            {
+                MessageBox.Show("The panel has " + count + " runnable controls. " + Configuration.ApplicationName + " runs at most "
+                    + Configuration.MaxRunnableControlsCount + ".", Configuration.ApplicationName);
+                return;
+            }
+            m_runtime = true;
+            m_rootPanel.NewControl = null;
+            m_rootPanel.RuntimeStart();
+            S7Plcsim.RuntimeStart();
+            SimPanelComObject.SetRuntime(true, m_rootPanel.ProjectPath);
+            m_menuRuntime.Text = "Stop &Runtime";
+            m_rootPanel.Refresh();
+        }
+
+        private void RuntimeStop()
+        {
+            if (!m_runtime)
+                return;
+            m_rootPanel.RuntimeStop();
+            S7Plcsim.RuntimeStop();
+            m_runtime = false;
+            SimPanelComObject.SetRuntime(false, m_rootPanel.ProjectPath);
+            m_menuRuntime.Text = "Start &Runtime";
+            m_rootPanel.Refresh();
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            // A layout runs at once.
+            if (m_launchType == LaunchType.Runtime)
+                RuntimeStart();
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            RuntimeStop();
+            base.OnFormClosed(e);
         }
         #endregion
 
@@ -89,6 +142,7 @@ namespace GARRILIX.SimPanel.GUI.Forms
         /// </summary>
         private void SetRootPanel(RootPanel rootPanel)
         {
+            RuntimeStop();
             if (m_rootPanel != null)
                 m_rootPanel.Dispose();
             m_rootPanel = rootPanel;
@@ -177,10 +231,12 @@ namespace GARRILIX.SimPanel.GUI.Forms
             insert.DropDownItems.Add("&Text", null, new EventHandler(menuInsertText_Click));
             insert.DropDownItems.Add("&HMI", null, new EventHandler(menuInsertHmi_Click));
 
+            m_menuRuntime = new ToolStripMenuItem("Start &Runtime", null, new EventHandler(menuRuntime_Click));
+
             ToolStripMenuItem help = new ToolStripMenuItem("&Help");
             help.DropDownItems.Add("&About", null, new EventHandler(menuAbout_Click));
 
-            m_menuStrip.Items.AddRange(new ToolStripItem[] { file, insert, help });
+            m_menuStrip.Items.AddRange(new ToolStripItem[] { file, insert, m_menuRuntime, help });
             // In a run without the editor only the file's exit is offered.
             insert.Visible = DesignerMode;
 
@@ -254,6 +310,14 @@ namespace GARRILIX.SimPanel.GUI.Forms
         private void menuInsertHmi_Click(object sender, EventArgs e)
         {
             NewControl = new FormHmi();
+        }
+
+        private void menuRuntime_Click(object sender, EventArgs e)
+        {
+            if (m_runtime)
+                RuntimeStop();
+            else
+                RuntimeStart();
         }
 
         private void menuAbout_Click(object sender, EventArgs e)
