@@ -40,26 +40,9 @@ namespace GARRILIX.Tests
 			return form;
 		}
 
-		static string SimPanelFolder
-		{
-			get { return AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("002_GARRILIXSimPanel", "bin")); }
-		}
-
-		static bool HasWindow(string title)
-		{
-			Process xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --name \"" + title + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
-			string output = xdotool.StandardOutput.ReadToEnd();
-			xdotool.WaitForExit();
-			return output.Trim() != "";
-		}
-
 		static Process Start(string args)
 		{
-			ProcessStartInfo info = new ProcessStartInfo(Path.Combine(SimPanelFolder, "SimPanel"), "SimPanel.exe " + args);
-			info.WorkingDirectory = SimPanelFolder;
-			info.UseShellExecute = false;
-			info.EnvironmentVariables["MONO_IOMAP"] = "all";
-			return Process.Start(info);
+			return Ui.Run("002_GARRILIXSimPanel", "SimPanel", "SimPanel.exe " + args, false);
 		}
 
 		// Job 1: the editor starts empty or with -edit FILE; a second copy is refused.
@@ -85,9 +68,9 @@ namespace GARRILIX.Tests
 			Process second = null;
 			try
 			{
-				Assert.True(Wait.Until(() => HasWindow("one.simpanel"), 20000));
+				Assert.True(Wait.Until(() => Ui.HasWindow("one.simpanel"), 20000));
 				second = Start("-edit " + path);
-				Assert.True(Wait.Until(() => HasWindow("^SimPanel Free$"), 20000));
+				Assert.True(Wait.Until(() => Ui.HasWindow("^SimPanel Free$"), 20000));
 				Assert.False(second.HasExited);
 			}
 			finally

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 using GARRILIX.SimPanel;
@@ -99,6 +101,36 @@ namespace GARRILIX.Tests
 			ContextMenuStrip menu = Get<ContextMenuStrip>(control, "contextMenuStrip");
 			Call(control, "contextMenuStrip_ItemClicked", menu, new ToolStripItemClickedEventArgs(menu.Items[index]));
 			Application.DoEvents();
+		}
+
+		/// <summary>
+		/// Starts a program from the build folder of another project of this repository.
+		/// </summary>
+		public static Process Run(string project, string program, string args, bool output)
+		{
+			string folder = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine(project, "bin"));
+			ProcessStartInfo info = new ProcessStartInfo(File.Exists(Path.Combine(folder, program)) ? Path.Combine(folder, program) : program, args);
+			info.WorkingDirectory = folder;
+			info.UseShellExecute = false;
+			info.RedirectStandardOutput = output;
+			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			return Process.Start(info);
+		}
+
+		/// <summary>
+		/// Runs xdotool on the display, and answers its output.
+		/// </summary>
+		public static string XDoTool(string args)
+		{
+			Process xdotool = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true });
+			string output = xdotool.StandardOutput.ReadToEnd();
+			xdotool.WaitForExit();
+			return output.Trim();
+		}
+
+		public static bool HasWindow(string title)
+		{
+			return XDoTool("search --name \"" + title + "\"") != "";
 		}
 	}
 }

@@ -185,6 +185,10 @@ namespace GARRILIX.SimPanel.COM
         /// </summary>
         private static void AttemptToTerminateServer()
 		{
+			// Finalizers run while the process exits, and their releases come here while the
+			// exiting thread holds the lock below; they return at once.
+			if (m_isExiting)
+				return;
 			lock (typeof(ClassFactory))
 			{
 				if (m_objectList.Count == 0)

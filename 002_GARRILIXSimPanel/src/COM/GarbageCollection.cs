@@ -20,6 +20,8 @@ namespace GARRILIX.SimPanel.COM
 
         public void GCWatch()
         {
+            // The watcher does not keep the process alive.
+            Thread.CurrentThread.IsBackground = true;
             // No wait for pending finalizers here: a finalizer may be the one waiting for this
             // thread to stop.
             while (!m_stop.WaitOne(m_interval))

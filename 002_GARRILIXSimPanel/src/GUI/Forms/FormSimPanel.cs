@@ -92,14 +92,16 @@ namespace GARRILIX.SimPanel.GUI.Forms
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            // A layout runs at once.
-            if (m_launchType == LaunchType.Runtime)
+            // A layout, or a COM client's project, runs at once.
+            if (m_launchType == LaunchType.Runtime || m_launchType == LaunchType.Com)
                 RuntimeStart();
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             RuntimeStop();
+            if (m_launchType == LaunchType.Com)
+                SimPanelComObject.Deactivate();
             base.OnFormClosed(e);
         }
         #endregion
