@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using GARRILIX.SimPanel;
+using GARRILIX.SimPanel.GUI.Controls;
+using GARRILIX.SimPanel.GUI.Forms;
+using GARRILIX.SimPanel.HMI;
+using Xunit;
+
+namespace GARRILIX.Tests
+{
+	public class HmiTests
+	{
+		const string Title = "SIMATIC WinCC flexible Runtime";
+
+		static string Panel(Image image, string boxes)
+		{
+			Directory.CreateDirectory(Path.Combine(image.Folder, "screens"));
+			File.WriteAllText(Path.Combine(image.Folder, "screens", "main.fwx"), "");
+			File.WriteAllText(Path.Combine(image.Folder, "screens", "second.fwx"), "");
+			return RuntimeTests.Write(image, "<Panel width=\"640\" height=\"300\" caption=\"HMI\">" + boxes + "</Panel>");
+		}
+
+		// Job 6, in the editor: Browse gives the box the project's path relative to the panel's file.
+		[Fact]
+		public void BrowsePicksTheProjectRelativeToThePanel()
+		{
+			using (Image image = new Image())
+			using (FormSimPanel form = Ui.Show(LaunchType.Edit, Panel(image, "<Hmi width=\"100\" height=\"100\" x=\"0\" y=\"0\" project=\"\" />")))
+			{
+				FormHmi hmi = Ui.Root(form).Controls.OfType<FormHmi>().Single();
+				string project = Path.Combine(image.Folder, "screens", "main.fwx");
+				using (FormControlProperties dialog = new FormControlProperties(hmi))
+				{
+					dialog.Show();
+					Application.DoEvents();
+					// The file dialog runs on a thread of its own; the file is typed into it.
+					// A garbled name makes the dialog complain: that is dismissed and the name typed
+					// again, and the dialog is cancelled after three tries.
+					Thread user = new Thread(() =>
+					{
+						string window = "";
+						Wait.Until(() => (window = Ui.XDoTool("search --name \"^Open$\"")) != "", 20000);
+						for (int attempt = 0; attempt < 3 && Ui.HasWindow("^Open$"); attempt++)
+						{
+							Ui.XDoTool("mousemove --window " + window + " 311 337 click 1");
+							Thread.Sleep(500);
+							Ui.XDoTool("key ctrl+a");
+							Ui.XDoTool("type --delay 30 " + project);
+							Ui.XDoTool("key Return");
+							if (!Wait.Until(() => !Ui.HasWindow("^Open$"), 3000))
+								Ui.XDoTool("key Return");
+						}
+						if (Ui.HasWindow("^Open$"))
+							Ui.XDoTool("key Escape");
+					});
+					user.Start();
+					Ui.Get<Button>(dialog, "buttonHmiSelect").PerformClick();
+					user.Join();
+					Assert.Equal(".\\screens\\main.fwx", Ui.Get<TextBox>(dialog, "textBoxHmi").Text);
+				}
+				Assert.Equal(".\\screens\\main.fwx", hmi.Text);
+				Assert.Equal(image.Folder + "\\.\\screens\\main.fwx", hmi.HmiProjectPath);
+			}
+		}
+
+		// Job 6, at runtime: each box gets its own runtime window, sized to it; stop ends them.
+		[Fact]
+		public void RuntimeEmbedsOneHmiWindowInEachBox()
+		{
+			using (Image image = new Image())
+			using (FormSimPanel form = Ui.Show(LaunchType.Runtime, Panel(image,
+				"<Hmi width=\"100\" height=\"100\" x=\"-150\" y=\"0\" project=\".\\screens\\main.fwx\" />" +
+				"<Hmi width=\"100\" height=\"100\" x=\"150\" y=\"0\" project=\".\\screens\\second.fwx\" />")))
+			{
+				try
+				{
+					FormHmi[] boxes = Ui.Root(form).Controls.OfType<FormHmi>().ToArray();
+					Assert.True(RuntimeTests.Until(() => boxes.All(box => Ui.Get<object>(Ui.Get<WinCCFlexible>(box, "m_hmi"), "m_window") != null)));
+					int[] processes = boxes.Select(box => Ui.Get<Process>(Ui.Get<WinCCFlexible>(box, "m_hmi"), "m_process").Id).ToArray();
+					Assert.NotEqual(processes[0], processes[1]);
+					string[] windows = Ui.XDoTool("search --name \"^" + Title + "$\"").Split('\n');
+					Assert.Equal(2, windows.Length);
+					foreach (FormHmi box in boxes)
+					{
+						// Autosize: the box takes the window's size, and the window sits at its origin.
+						Assert.Equal(new Size(240, 160), box.Size);
+						Point origin = box.PointToScreen(Point.Empty);
+						Assert.Contains(windows, window => Ui.XDoTool("getwindowgeometry " + window).Contains("Position: " + origin.X + "," + origin.Y + " "));
+					}
+
+					Ui.Menu(form, "Stop Runtime");
+					foreach (int id in processes)
+						Assert.Throws<ArgumentException>(() => Process.GetProcessById(id));
+					Assert.False(Ui.HasWindow(Title));
+				}
+				finally
+				{
+					form.Close();
+				}
+			}
+		}
+	}
+}
