@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using GARRILIX.SimPanel;
 using GARRILIX.SimPanel.GUI.Controls;
 using GARRILIX.SimPanel.GUI.Forms;
+using GARRILIX.SimPanel.PLC;
 using Xunit;
 
 namespace GARRILIX.Tests
@@ -88,6 +89,34 @@ namespace GARRILIX.Tests
 		}
 
 		[Fact]
+		public void SignalsTakeTheirKindFromTheAddress()
+		{
+			FormPlcControl control = new FormPlcControl();
+			Signal signal = new Signal();
+			control.SignalList.Add(signal);
+
+			signal.Address = "q 1.2";
+			Assert.Equal("Q1.2", signal.Address);
+			Assert.Equal("Lamp", signal.Type);
+			// NO/NC applies to inputs only.
+			signal.Type = "NC Switch";
+			Assert.Equal("Lamp", signal.Type);
+			signal.Address = "i0.3";
+			signal.Type = "NC Switch";
+			Assert.Equal("NC Switch", signal.Type);
+			Assert.Equal(1, signal.Index);
+			signal.Type = "None";
+			Assert.Equal("", signal.Address);
+			Assert.Equal("None", signal.Type);
+
+			// Only the leading run of numbers counts.
+			signal.ActiveStates = "1, 3 5x7";
+			Assert.Equal("1, 3, 5", signal.ActiveStates);
+			signal.ActiveStates = "x1";
+			Assert.Equal("", signal.ActiveStates);
+		}
+
+		[Fact]
 		public void PanelPastTheFreeEditionsLimitDoesNotRun()
 		{
 			using (Image image = new Image())
@@ -106,7 +135,8 @@ namespace GARRILIX.Tests
 						}
 				};
 				timer.Start();
-				string sixth = @"<Indicator x=""150"" y=""70"" size=""50""><Lamp plc=""1"" address=""Q0.2"" /></Indicator>";
+				// The sixth control sits in a nested panel, and counts too.
+				string sixth = @"<Panel width=""80"" height=""80"" x=""150"" y=""70""><Indicator x=""0"" y=""0"" size=""50""><Lamp plc=""1"" address=""Q0.2"" /></Indicator></Panel>";
 				using (FormSimPanel form = Ui.Show(LaunchType.Runtime, Write(image, string.Format(Line, 1, sixth))))
 				{
 					Assert.True(Until(() => message != null));
