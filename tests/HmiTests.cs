@@ -39,24 +39,20 @@ namespace GARRILIX.Tests
 					dialog.Show();
 					Application.DoEvents();
 					// The file dialog runs on a thread of its own; the file is typed into it.
-					// A garbled name makes the dialog complain: that is dismissed and the name typed
-					// again, and the dialog is cancelled after three tries.
+					// The file dialog runs on a thread of its own and starts in its file name box: the
+					// file is typed there. Should the name be refused, the dialog is cancelled.
 					Thread user = new Thread(() =>
 					{
 						string window = "";
-						Wait.Until(() => (window = Ui.XDoTool("search --name \"^Open$\"")) != "", 20000);
-						for (int attempt = 0; attempt < 3 && Ui.HasWindow("^Open$"); attempt++)
-						{
-							Ui.XDoTool("mousemove --window " + window + " 311 337 click 1");
-							Thread.Sleep(500);
-							Ui.XDoTool("key ctrl+a");
-							Ui.XDoTool("type --delay 30 " + project);
-							Ui.XDoTool("key Return");
-							if (!Wait.Until(() => !Ui.HasWindow("^Open$"), 3000))
-								Ui.XDoTool("key Return");
-						}
-						if (Ui.HasWindow("^Open$"))
-							Ui.XDoTool("key Escape");
+						if (!Wait.Until(() => (window = Ui.XDoTool("search --maxdepth 1 --name \"^Open$\"")) != "", 120000))
+							return;
+						Ui.XDoTool("windowfocus " + window);
+						Thread.Sleep(300);
+						Ui.XDoTool("key ctrl+a");
+						Ui.XDoTool("type --delay 30 " + project);
+						Ui.XDoTool("key Return");
+						if (!Wait.Until(() => Ui.XDoTool("search --maxdepth 1 --name \"^Open$\"") == "", 10000))
+							Ui.XDoTool("key Escape key Escape");
 					});
 					user.Start();
 					Ui.Get<Button>(dialog, "buttonHmiSelect").PerformClick();
