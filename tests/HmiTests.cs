@@ -38,7 +38,6 @@ namespace GARRILIX.Tests
 				{
 					dialog.Show();
 					Application.DoEvents();
-					// The file dialog runs on a thread of its own; the file is typed into it.
 					// The file dialog runs on a thread of its own and starts in its file name box: the
 					// file is typed there. Should the name be refused, the dialog is cancelled.
 					Thread user = new Thread(() =>

@@ -239,7 +239,7 @@ namespace GARRILIX.SimPanel.GUI.Forms
             help.DropDownItems.Add("&About", null, new EventHandler(menuAbout_Click));
 
             m_menuStrip.Items.AddRange(new ToolStripItem[] { file, insert, m_menuRuntime, help });
-            // In a run without the editor only the file's exit is offered.
+            // In a run without the editor the Insert menu is hidden.
             insert.Visible = DesignerMode;
 
             Controls.Add(m_statusStrip);
