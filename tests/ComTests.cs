@@ -28,7 +28,9 @@ namespace GARRILIX.Tests
 					Assert.True(printed("ProjectPath: " + path));
 					// The panel window runs the project; its menu stops the runtime.
 					Assert.True(Wait.Until(() => image.Get(1, "I", 0) == 0x02));
-					string window = Ui.XDoTool("search --maxdepth 1 --name \"Line 1 - line.simpanel\"");
+					// The window takes clicks once it is mapped.
+					string window = "";
+					Assert.True(Wait.Until(() => (window = Ui.XDoTool("search --onlyvisible --maxdepth 1 --name \"Line 1 - line.simpanel\"")) != ""));
 					Ui.XDoTool("mousemove --window " + window + " 108 13 click 1");
 					Assert.True(printed("OnRuntimeStopped, IsShuttingDown: True"));
 					Assert.True(printed("Exit"));

@@ -38,20 +38,21 @@ namespace GARRILIX.Tests
 				{
 					dialog.Show();
 					Application.DoEvents();
-					// The file dialog runs on a thread of its own and starts in its file name box: the
-					// file is typed there. Should the name be refused, the dialog is cancelled.
+					// The file dialog runs on a thread of its own: the file is entered in its file name box
+					// and Open clicked, on that thread.
 					Thread user = new Thread(() =>
 					{
-						string window = "";
-						if (!Wait.Until(() => (window = Ui.XDoTool("search --maxdepth 1 --name \"^Open$\"")) != "", 120000))
-							return;
-						Ui.XDoTool("windowfocus " + window);
-						Thread.Sleep(300);
-						Ui.XDoTool("key ctrl+a");
-						Ui.XDoTool("type --delay 30 " + project);
-						Ui.XDoTool("key Return");
-						if (!Wait.Until(() => Ui.XDoTool("search --maxdepth 1 --name \"^Open$\"") == "", 10000))
-							Ui.XDoTool("key Escape key Escape");
+						Form open = null;
+						Wait.Until(() =>
+						{
+							try { return (open = Application.OpenForms.Cast<Form>().FirstOrDefault(shown => shown.Text == "Open")) != null; }
+							catch (InvalidOperationException) { return false; }
+						}, 60000);
+						open.Invoke((Action)(() =>
+						{
+							open.Controls.OfType<ComboBox>().Single(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = project;
+							open.Controls.OfType<Button>().Single(button => button.Text == "Open").PerformClick();
+						}));
 					});
 					user.Start();
 					Ui.Get<Button>(dialog, "buttonHmiSelect").PerformClick();
