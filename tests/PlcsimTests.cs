@@ -96,6 +96,8 @@ namespace GARRILIX.Tests
 			PlcRange block = new PlcRange(new PlcItem(new TestItem("DB1.DBW0", (short)0)));
 			Assert.False(block.AddItem(new PlcItem(new TestItem("DB2.DBW0", (short)0))));
 			Assert.True(block.AddItem(new PlcItem(new TestItem("DB1.DBW4", (short)0))));
+			// Area types key hashtables by their letter.
+			Assert.True(new Hashtable { { PlcAreaType.FromString("M"), 1 } }.ContainsKey(PlcAreaType.FromString("m")));
 		}
 
 		[Fact]
@@ -113,11 +115,12 @@ namespace GARRILIX.Tests
 				TestItem real = new TestItem("MD6", 0f);
 				TestItem date = new TestItem("DB2.DBB0", DateTime.MinValue);
 				TestItem badDate = new TestItem("DB3.DBB0", DateTime.MinValue);
-				PlcDriver driver = Start(bytes, dword, word, real, date, badDate);
+				TestItem signedBytes = new TestItem("DB4.DBB0", new sbyte[2]);
+				PlcDriver driver = Start(bytes, dword, word, real, date, badDate, signedBytes);
 				try
 				{
 					Assert.True(Wait.Until(() => bytes.Quality == PlcQuality.Good && dword.Quality == PlcQuality.Good
-						&& date.Quality == PlcQuality.Good && badDate.Quality == PlcQuality.Uncertain));
+						&& date.Quality == PlcQuality.Good && badDate.Quality == PlcQuality.Uncertain && signedBytes.Quality == PlcQuality.Good));
 					// Seven bytes are read as 4, 2 and 1.
 					Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7 }, bytes.Value);
 					Assert.Equal(-2, dword.Value);
@@ -130,6 +133,8 @@ namespace GARRILIX.Tests
 					word.Write((short)-3);
 					real.Write(2.5f);
 					date.Write(new DateTime(2024, 12, 31, 23, 59, 58));
+					signedBytes.Write(new sbyte[] { -1, 2 });
+					Assert.Equal(new byte[] { 0xFF, 0x02 }, File.ReadAllBytes(image.File(1, "DB4")));
 					Assert.True(Wait.Until(() => (int)dword.Value == -3 && (float)real.Value == 2.5f && ((DateTime)date.Value).Millisecond == 0));
 					Assert.Equal((short)-3, word.Value);
 					Assert.Equal(new DateTime(2024, 12, 31, 23, 59, 58), date.Value);

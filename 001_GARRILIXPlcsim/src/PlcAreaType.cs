@@ -21,7 +21,7 @@ namespace GARRILIX.Plcsim
 		// For use in hashtables
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return m_areaType.GetHashCode();
 		}
 
 		// For comparison and use in hashtables

@@ -307,9 +307,12 @@ namespace GARRILIX.Plcsim
 					Marshal.WriteByte(ptrDword, 3, (byte)((((minutes/ 10) & 15) << 4) + ((minutes% 10) & 15)));
 					int seconds           = dt.Second;
 					Marshal.WriteByte(ptrDword, 2, (byte)((((seconds/ 10) & 15) << 4) + ((seconds% 10) & 15)));
-					// DayOfWeek 0 to 6 becomes 1 to 7 in the low byte of dword2.
+					int ms                = dt.Millisecond;
+					Marshal.WriteByte(ptrDword, 1, (byte)((((ms / 100) & 15) << 4) + ((ms / 10 % 10) & 15)));
+					// Millisecond units go in the high nibble of the low byte of dword2, and
+					// DayOfWeek 0 to 6 becomes 1 to 7 in its low nibble.
 					int dayOfWeek         = (int)dt.DayOfWeek + 1;
-					Marshal.WriteByte(ptrDword, 0, (byte)((dayOfWeek% 10) & 15));
+					Marshal.WriteByte(ptrDword, 0, (byte)(((ms % 10) << 4) + ((dayOfWeek% 10) & 15)));
 				
 					// Each int is written as a double word, the first at the item offset and the
 					// second four bytes later.
@@ -362,6 +365,15 @@ namespace GARRILIX.Plcsim
 					for (int i = 0; i < valueBytes.Length; i++)
 					{
 						plcValue = valueBytes[i];
+						m_parentRange.Write(m_byteOffset + i, 0, ref plcValue);
+					}
+				}
+				else if (dataType == typeof(SByte[]))
+				{
+					sbyte[] valueBytes = (sbyte[])value;
+					for (int i = 0; i < valueBytes.Length; i++)
+					{
+						plcValue = (byte)valueBytes[i];
 						m_parentRange.Write(m_byteOffset + i, 0, ref plcValue);
 					}
 				}

@@ -81,9 +81,9 @@ namespace GARRILIX.Plcsim
 				}
 				catch
 				{
-					// Any exception drops the COM object; LifeBeat sees the null reference and
-					// reconnects.
-					m_prosim = null;
+					// Any exception disconnects the COM object; LifeBeat sees the lost connection
+					// and reconnects.
+					ProSimDisconnect();
 					m_prosimError = PS_E_POWEROFF;
 				}
 
@@ -111,7 +111,7 @@ namespace GARRILIX.Plcsim
 				}
 				catch
 				{
-					m_prosim = null;
+					ProSimDisconnect();
 					m_prosimError = PS_E_POWEROFF;
 				}
 
@@ -141,7 +141,7 @@ namespace GARRILIX.Plcsim
 				}
 				catch
 				{
-					m_prosim = null;
+					ProSimDisconnect();
 					m_prosimError = PS_E_POWEROFF;
 				}
 
@@ -170,7 +170,7 @@ namespace GARRILIX.Plcsim
 				}
 				catch
 				{
-					m_prosim = null;
+					ProSimDisconnect();
 					m_prosimError = PS_E_POWEROFF;
 				}
 
@@ -198,7 +198,7 @@ namespace GARRILIX.Plcsim
 				}
 				catch
 				{
-					m_prosim = null;
+					ProSimDisconnect();
 					m_prosimError = PS_E_POWEROFF;
 				}
 
@@ -227,7 +227,7 @@ namespace GARRILIX.Plcsim
 				}
 				catch
 				{
-					m_prosim = null;
+					ProSimDisconnect();
 					m_prosimError = PS_E_POWEROFF;
 				}
 
