@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using GARRILIX.SimPanel.COM;
 using Microsoft.Win32;
 using Xunit;
@@ -43,6 +45,20 @@ namespace GARRILIX.Tests
 			}
 		}
 
+		// Exit gives back the object's count on the server's life; its finalizer gives back none.
+		[Fact]
+		public void ExitGivesBackTheObjectsCountOnce()
+		{
+			FieldInfo count = typeof(ClassFactory).GetField("m_refCount", BindingFlags.NonPublic | BindingFlags.Static);
+			int before = (int)count.GetValue(null);
+			Thread client = new Thread(() => ((ISimPanel)new SimPanelComObject()).Exit());
+			client.Start();
+			client.Join();
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
+			Assert.Equal(before, (int)count.GetValue(null));
+		}
+
 		// Job 8: -install writes the registration keys and -uninstall removes them.
 		[Fact]
 		public void InstallWritesAndUninstallRemovesTheRegistration()
@@ -58,6 +74,8 @@ namespace GARRILIX.Tests
 			Assert.Equal("SimPanel Free", Registry.ClassesRoot.OpenSubKey("AppID\\{80c70c01-0db8-40d4-b767-45d21fd3358d}").GetValue(null));
 			Assert.NotNull(Registry.ClassesRoot.OpenSubKey("AppID\\SimPanel.exe"));
 
+			// A key that is already gone does not keep the others.
+			Registry.ClassesRoot.DeleteSubKeyTree("GARRILIX.SimPanel");
 			Process uninstall = Ui.Run("002_GARRILIXSimPanel", "SimPanel", "SimPanel.exe -uninstall", false);
 			Assert.True(uninstall.WaitForExit(20000));
 			// Mono keeps the keys this process opened, so the removal is read from the parents.

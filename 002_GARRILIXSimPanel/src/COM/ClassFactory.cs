@@ -173,7 +173,9 @@ namespace GARRILIX.SimPanel.COM
 			// CoResumeClassObjects runs just below. A single class object serves many clients.
 			m_Flags = (uint)(REGCLS.REGCLS_MULTIPLEUSE | REGCLS.REGCLS_SUSPENDED);	// FOR LocalServers
 
-			RegisterClassObject();
+			// A class object that COM refused is reported, and never listed.
+			if (!RegisterClassObject())
+				throw new COMException("The class object could not be registered");
 			ResumeClassObjects();
 			// The factory is added to the list only after registration. AttemptToTerminateServer
 			// returns early while the list is empty.

@@ -174,8 +174,10 @@ namespace GARRILIX.SimPanel.COM
 
 		void ISimPanel.Exit()
 		{
-			ObjectsList.Remove(this); // Needs to be while still connected to policy manager.
+			lock (typeof(SimPanelComObject)) ObjectsList.Remove(this); // Needs to be while still connected to policy manager.
 			Release();
+			// The count is given back here, so the finalizer must not give it back again.
+			GC.SuppressFinalize(this);
 		}
 
 		#endregion ISimPanel
@@ -186,25 +188,28 @@ namespace GARRILIX.SimPanel.COM
 		/// </summary>
 		private void RuntimeStartedEvent()
 		{
-			if (OnRuntimeStarted != null)
+			RuntimeStartedEventHandler handler = OnRuntimeStarted;
+			if (handler != null)
 			{
-				Thread t = new Thread(() => OnRuntimeStarted());
+				Thread t = new Thread(() => handler());
 				t.Start();
 			}
 		}
 		private void RuntimeStoppedEvent()
 		{
-			if (OnRuntimeStopped != null)
+			RuntimeStoppedEventHandler handler = OnRuntimeStopped;
+			if (handler != null)
 			{
-				Thread t = new Thread(() => OnRuntimeStopped());
+				Thread t = new Thread(() => handler());
 				t.Start();
 			}
 		}
 		private void ExitEvent()
 		{
-			if (OnExit != null)
+			ExitEventHandler handler = OnExit;
+			if (handler != null)
 			{
-				Thread t = new Thread(() => OnExit());
+				Thread t = new Thread(() => handler());
 				t.Start();
 			}
 		}
@@ -220,7 +225,7 @@ namespace GARRILIX.SimPanel.COM
 
 		public SimPanelComObject()
 		{
-			ObjectsList.Add(this); // Needs to be while still connected to policy manager.
+			lock (typeof(SimPanelComObject)) ObjectsList.Add(this); // Needs to be while still connected to policy manager.
 		}
 		~SimPanelComObject()
 		{
@@ -311,10 +316,10 @@ namespace GARRILIX.SimPanel.COM
 					// rights, still lets the later ones run.
 					key = Registry.ClassesRoot.CreateSubKey(Marshal.GenerateProgIdForType(typeof(SimPanelComObject)));
 					key.SetValue(null, "SimPanel Free");
-					key.CreateSubKey("CLSID").SetValue(null, Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
+					using (RegistryKey subKey = key.CreateSubKey("CLSID")) subKey.SetValue(null, Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
 					// CurVer points the version-independent ProgId at the ".1" ProgId written
 					// next.
-					key.CreateSubKey("CurVer").SetValue(null, Marshal.GenerateProgIdForType(typeof(SimPanelComObject)) + ".1");
+					using (RegistryKey subKey = key.CreateSubKey("CurVer")) subKey.SetValue(null, Marshal.GenerateProgIdForType(typeof(SimPanelComObject)) + ".1");
 				}
 				catch {}
 			}
@@ -326,7 +331,7 @@ namespace GARRILIX.SimPanel.COM
 				{
 					key = Registry.ClassesRoot.CreateSubKey(Marshal.GenerateProgIdForType(typeof(SimPanelComObject)) + ".1");
 					key.SetValue(null, "SimPanel Free");
-					key.CreateSubKey("CLSID").SetValue(null, Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
+					using (RegistryKey subKey = key.CreateSubKey("CLSID")) subKey.SetValue(null, Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
 				}
 				catch {}
 			}
@@ -339,11 +344,11 @@ namespace GARRILIX.SimPanel.COM
 					key = Registry.ClassesRoot.CreateSubKey("CLSID\\" + Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
 					key.SetValue(null, "SimPanel Free");
 					key.SetValue("AppID", Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
-					key.CreateSubKey("Implemented Categories\\{62C8FE65-4EBB-45E7-B440-6E39B2CDBF29}");
+					key.CreateSubKey("Implemented Categories\\{62C8FE65-4EBB-45E7-B440-6E39B2CDBF29}").Close();
 					// LocalServer32 makes COM start this executable out of process. COM then
 					// passes -Embedding, which Main handles.
-					key.CreateSubKey("LocalServer32").SetValue(null, Application.ExecutablePath);
-					key.CreateSubKey("ProgId").SetValue(null, Marshal.GenerateProgIdForType(typeof(SimPanelComObject)));
+					using (RegistryKey subKey = key.CreateSubKey("LocalServer32")) subKey.SetValue(null, Application.ExecutablePath);
+					using (RegistryKey subKey = key.CreateSubKey("ProgId")) subKey.SetValue(null, Marshal.GenerateProgIdForType(typeof(SimPanelComObject)));
 				}
 				catch {}
 			}
@@ -377,12 +382,11 @@ namespace GARRILIX.SimPanel.COM
 		{
 			try
 			{
-				Registry.ClassesRoot.DeleteSubKeyTree(Marshal.GenerateProgIdForType(typeof(SimPanelComObject)));
-				Registry.ClassesRoot.DeleteSubKeyTree(Marshal.GenerateProgIdForType(typeof(SimPanelComObject)) + ".1");
-				Registry.ClassesRoot.DeleteSubKeyTree("CLSID\\" + Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
-				// AppID keys are deleted non-recursively with throwOnMissing false. The earlier
-				// DeleteSubKeyTree calls throw if the key is absent, and that aborts the remaining
-				// deletes.
+				// A key that is already gone is skipped, so the remaining keys are still deleted.
+				// AppID keys are deleted non-recursively.
+				Registry.ClassesRoot.DeleteSubKeyTree(Marshal.GenerateProgIdForType(typeof(SimPanelComObject)), false);
+				Registry.ClassesRoot.DeleteSubKeyTree(Marshal.GenerateProgIdForType(typeof(SimPanelComObject)) + ".1", false);
+				Registry.ClassesRoot.DeleteSubKeyTree("CLSID\\" + Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"), false);
 				Registry.ClassesRoot.DeleteSubKey("AppID\\" + Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"), false);
 				Registry.ClassesRoot.DeleteSubKey("AppID\\" + Assembly.GetExecutingAssembly().GetName().Name + ".exe", false);
 			}
