@@ -93,7 +93,7 @@ namespace GARRILIX.Tests
 				Assert.Equal(7, root.Controls.Count);	// panel, button, selector and its two texts, text, HMI
 				Assert.Null(form.NewControl);
 				Assert.EndsWith(" *", form.Text);
-				Assert.InRange(lamp.Center.X, 28, 31);
+				Assert.Equal(new Point(30, 30), lamp.Center);
 
 				// Drag the lamp by 10 pixels.
 				Point center = lamp.Center;
@@ -102,14 +102,17 @@ namespace GARRILIX.Tests
 				Ui.Mouse(lamp, "Down", 25, 25);
 				Ui.Mouse(lamp, "Move", 35, 30);
 				Ui.Mouse(lamp, "Up", 35, 30);
-				Assert.InRange(lamp.Center.X - center.X, 9, 10);
-				Assert.InRange(lamp.Center.Y - center.Y, 4, 5);
+				Assert.Equal(new Point(center.X + 10, center.Y + 5), lamp.Center);
 				center = lamp.Center;
 
 				// Nudge it with the arrow keys.
 				Message message = new Message();
 				Assert.True((bool)Ui.Call(form, "ProcessCmdKey", message, Keys.Right));
 				Assert.True((bool)Ui.Call(form, "ProcessCmdKey", message, Keys.Up));
+				Assert.Equal(new Point(center.X + 1, center.Y - 1), lamp.Center);
+				// The key's release and its character do not move it again.
+				Ui.Call(panel, "ProcessKeyPreview", Message.Create(IntPtr.Zero, 0x101, (IntPtr)Keys.Right, IntPtr.Zero));
+				Ui.Call(panel, "ProcessKeyPreview", Message.Create(IntPtr.Zero, 0x102, (IntPtr)'&', IntPtr.Zero));
 				Assert.Equal(new Point(center.X + 1, center.Y - 1), lamp.Center);
 
 				// Widen the panel from its right edge.
@@ -181,6 +184,17 @@ namespace GARRILIX.Tests
 				Assert.Equal("Panel - Properties", dialog.Text);
 				dialog.Close();
 			}
+		}
+
+		// A form shown through the invoker closes, and the caller goes on.
+		[Fact]
+		public void InvokerShowsAFormUntilItCloses()
+		{
+			Form form = new Form();
+			form.Shown += delegate { form.BeginInvoke((MethodInvoker)form.Close); };
+			Thread caller = new Thread(() => DialogInvoker.ShowForm(form)) { IsBackground = true };
+			caller.Start();
+			Assert.True(caller.Join(10000));
 		}
 
 		static FormControlProperties Dialog(ControlBase control)

@@ -48,7 +48,7 @@ namespace GARRILIX.Tests
 		public void LayoutRunsAgainstTheSimulator()
 		{
 			using (Image image = new Image())
-			using (FormSimPanel form = Ui.Show(LaunchType.Runtime, Write(image, string.Format(Line, 2, ""))))
+			using (FormSimPanel form = Ui.Show(LaunchType.Runtime, Write(image, string.Format(Line, 2, @"<SelectorText state=""1"" selectorID=""9"" />"))))
 			{
 				Assert.False(form.DesignerMode);
 				FormPlcControl momentary = Plc(form, -150), latching = Plc(form, -80), selector = Plc(form, 0);
@@ -71,6 +71,9 @@ namespace GARRILIX.Tests
 					Ui.Mouse(selector, "Down", 25, 25, MouseButtons.Left);
 					Assert.True(Until(() => image.Get(1, "I", 1) == 0x01));
 					Assert.Equal(0x00, image.Get(1, "I", 0));
+					// A text whose selector is not in the panel turns nothing.
+					Ui.Call(Ui.Root(form).Controls.OfType<SelectorLabel>().Single(), "OnClick", EventArgs.Empty);
+					Assert.Equal(0x01, image.Get(1, "I", 1));
 
 					// Q0.0 of instance 1 lights the first lamp; the second lamp reads instance 2.
 					image.Set(1, "Q", 0, 0x03);

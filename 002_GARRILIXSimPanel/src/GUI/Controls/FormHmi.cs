@@ -133,18 +133,19 @@ namespace GARRILIX.SimPanel.GUI.Controls
         {
             g.SmoothingMode = SmoothingMode.None;
             
-            g.FillRectangle(new SolidBrush(SystemColors.Control), this.ClientRectangle);
-            g.DrawRectangle(new Pen(SystemColors.ControlDarkDark), new Rectangle(0, 0, Width - 1, Height - 1));
+            using (SolidBrush brush = new SolidBrush(SystemColors.Control)) g.FillRectangle(brush, this.ClientRectangle);
+            using (Pen pen = new Pen(SystemColors.ControlDarkDark)) g.DrawRectangle(pen, new Rectangle(0, 0, Width - 1, Height - 1));
             
             // The placeholder is laid out on a ten-by-ten grid; on a 100x100 control the inner
             // frame is 80x30 at (10,10) and the text sits centred at x=50, y=50.
             float wmod = Width / 10.0f;
             float hmod = Height / 10.0f;
-            g.DrawRectangle(new Pen(SystemColors.ControlDarkDark), wmod, hmod, wmod * 8, hmod * 3);
+            using (Pen pen = new Pen(SystemColors.ControlDarkDark)) g.DrawRectangle(pen, wmod, hmod, wmod * 8, hmod * 3);
             
             SizeF s = g.MeasureString(Text, Font);
 
-            g.DrawString(Text, Font, new SolidBrush(SystemColors.ControlDarkDark),
+            using (SolidBrush brush = new SolidBrush(SystemColors.ControlDarkDark))
+            g.DrawString(Text, Font, brush,
                 wmod * 5 - (float) (s.Width / 2),
                 hmod * 5
                 );

@@ -135,7 +135,10 @@ namespace GARRILIX.SimPanel.GUI.Controls
 			Graphics graphics = CreateGraphics();
 			// MeasureTrailingSpaces keeps a label made only of spaces, such as " ", from measuring
 			// zero width.
-			SizeF size = graphics.MeasureString(Text, Font, int.MaxValue, new StringFormat(StringFormatFlags.MeasureTrailingSpaces));
+			StringFormat format = new StringFormat(StringFormatFlags.MeasureTrailingSpaces);
+			SizeF size = graphics.MeasureString(Text, Font, int.MaxValue, format);
+			format.Dispose();
+			graphics.Dispose();
 			int height = (int)size.Height;
 			int width = (int)size.Width;
 			Size = new Size(width, height);
@@ -158,10 +161,9 @@ namespace GARRILIX.SimPanel.GUI.Controls
 
         protected void WriteXmlFont(XmlWriter writer) 
         { // method WriteXmlFont
-            // The size is written with the current culture's decimal separator, and float.Parse
-            // uses the current culture too, so a file can only be read back under a matching
-            // separator.
-            writer.WriteAttributeString(XML_ATTR_FONTSIZE, Font.Size.ToString());
+            // The size is written with a decimal point in any culture. A decimal comma, as files
+            // saved under such a culture hold, is read as a point too.
+            writer.WriteAttributeString(XML_ATTR_FONTSIZE, Font.Size.ToString(System.Globalization.CultureInfo.InvariantCulture));
             writer.WriteAttributeString(XML_ATTR_FONTFAMILY, Font.FontFamily.Name);
             writer.WriteAttributeString(XML_ATTR_FONTSTYLE, Font.Style.ToString());
         } // method WriteXmlFont
@@ -179,7 +181,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
             { // code block
                 if (reader.MoveToAttribute(XML_ATTR_FONTSIZE) == true)
                 { // code block
-                    size = float.Parse(reader.Value);
+                    size = float.Parse(reader.Value.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
                 } // code block
             } // code block
             catch
@@ -237,7 +239,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 		protected override void OnPaintBeforeHoverFrame(Graphics g) 
 		{ // method OnPaintBeforeHoverFrame
 			// The -1 x offset shifts the text one pixel left inside the measured box.
-			g.DrawString(Text, Font, new SolidBrush(ForeColor), -1, 0);
+			using (SolidBrush brush = new SolidBrush(ForeColor)) g.DrawString(Text, Font, brush, -1, 0);
 		} // method OnPaintBeforeHoverFrame
 	} // class FormLabel 
 } // namespace GARRILIX.SimPanel.GUI.Controls

@@ -187,7 +187,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 					AddEllipseToGraphicsPath(shapePath, rectangle, offset, inflate);
 					rectangle.Location = new Point(0, Height - radius * 2 - 1);
 					AddEllipseToGraphicsPath(shapePath, rectangle, offset, inflate);
-					return new Region(shapePath);
+					using (shapePath) return new Region(shapePath);
 				case Base.Shape.Label:
 					// Bottom circle; e.g. Width 40, Height 100 places it at y 60 with size 39.
 					rectangle = new Rectangle(0, Height - Width, Width - 1, Width - 1);
@@ -203,7 +203,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 					AddEllipseToGraphicsPath(shapePath, rectangle, offset, inflate);
 					rectangle.Location = new Point(Width - radius * 2 - 1, 0);
 					AddEllipseToGraphicsPath(shapePath, rectangle, offset, inflate);
-					return new Region(shapePath);
+					using (shapePath) return new Region(shapePath);
 				default:
 					return base.GetRegion(offset, inflate);
 			}
@@ -309,62 +309,65 @@ namespace GARRILIX.SimPanel.GUI.Controls
 			Rectangle arcRectangle = new Rectangle(0, 0, Width - 1, Height - 1);
 			int radius = RoundedRadius;
 			GraphicsPath shapePath = new GraphicsPath(FillMode.Winding);
+			SolidBrush brush = new SolidBrush(ForeColor);
 
 			switch(Shape)
 			{
 				case Base.Shape.Ellipse:
-					g.FillEllipse(new SolidBrush(ForeColor), -.5f, -.5f, Width - .25f, Height - .25f);
+					g.FillEllipse(brush, -.5f, -.5f, Width - .25f, Height - .25f);
 					break;
 				case Base.Shape.Rectangle:
 					g.SmoothingMode = SmoothingMode.None;
-					g.FillRectangle(new SolidBrush(ForeColor), ClientRectangle);
+					g.FillRectangle(brush, ClientRectangle);
 					break;
 				case Base.Shape.RoundedRectangle:
 					g.SmoothingMode = SmoothingMode.None;
 					arcRectangle = ClientRectangle;
 					arcRectangle.Inflate(-radius, 0);
-					g.FillRectangle(new SolidBrush(ForeColor), arcRectangle);
+					g.FillRectangle(brush, arcRectangle);
 					arcRectangle.Inflate(radius, -radius);
-					g.FillRectangle(new SolidBrush(ForeColor), arcRectangle);
+					g.FillRectangle(brush, arcRectangle);
 					// Rectangles are filled without antialiasing for hard edges, while the corner
 					// circles need antialiasing for smooth arcs.
 					g.SmoothingMode = SmoothingMode.HighQuality;		// needed to properly fill the arcs
 					
 					arcRectangle = new Rectangle(0, 0, radius * 2 - 1, radius * 2 - 1);
-					g.FillEllipse(new SolidBrush(ForeColor), arcRectangle);
+					g.FillEllipse(brush, arcRectangle);
 
 					arcRectangle.Location = new Point(Width - radius * 2, 0);
-					g.FillEllipse(new SolidBrush(ForeColor), arcRectangle);
+					g.FillEllipse(brush, arcRectangle);
 
 					arcRectangle.Location = new Point(Width - radius * 2, Height - radius * 2);
-					g.FillEllipse(new SolidBrush(ForeColor), arcRectangle);
+					g.FillEllipse(brush, arcRectangle);
 
 					arcRectangle.Location = new Point(0, Height - radius * 2);
-					g.FillEllipse(new SolidBrush(ForeColor), arcRectangle);
+					g.FillEllipse(brush, arcRectangle);
 					break;
 				case Base.Shape.Label:
 					// The -.5 offsets and -.25 size line the antialiased circle up with pixel
 					// centres.
-					g.FillEllipse(new SolidBrush(ForeColor), -.5f, -.5f + Height - Width, Width - .25f, Width - .25f);
+					g.FillEllipse(brush, -.5f, -.5f + Height - Width, Width - .25f, Width - .25f);
 
 					// need to use non-smoothing for the filling of the center
 					g.SmoothingMode = SmoothingMode.None;
 					arcRectangle = new Rectangle(0, 0, Width, Height - Width / 2 + radius);
 					arcRectangle.Inflate(-radius, 0);
-					g.FillRectangle(new SolidBrush(ForeColor), arcRectangle);
+					g.FillRectangle(brush, arcRectangle);
 					arcRectangle.Inflate(radius, -radius);
-					g.FillRectangle(new SolidBrush(ForeColor), arcRectangle);
+					g.FillRectangle(brush, arcRectangle);
 
 					// reset smoothing mode
 					g.SmoothingMode = SmoothingMode.HighQuality;		// needed to properly fill the arcs
 					
 					arcRectangle = new Rectangle(0, 0, radius * 2 - 1, radius * 2 - 1);
-					g.FillEllipse(new SolidBrush(ForeColor), arcRectangle);
+					g.FillEllipse(brush, arcRectangle);
 					
 					arcRectangle.Location = new Point(Width - radius * 2, 0);
-					g.FillEllipse(new SolidBrush(ForeColor), arcRectangle);
+					g.FillEllipse(brush, arcRectangle);
 					break;
 			}		
+			brush.Dispose();
+			shapePath.Dispose();
 		}
 
 		protected override void OnMouseEnter(EventArgs e)

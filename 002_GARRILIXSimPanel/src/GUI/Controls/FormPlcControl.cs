@@ -599,6 +599,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
             {
                 FormFlange(g);
             }
+            path.Dispose();
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
@@ -772,28 +773,28 @@ namespace GARRILIX.SimPanel.GUI.Controls
             switch (Shape)
             {
                 case Shape.Ellipse:
-                    g.DrawEllipse(new Pen(SystemColors.ControlDarkDark, 3), space);
-                    g.FillEllipse(new SolidBrush(SystemColors.ControlDarkDark), space);
+                    using (Pen pen = new Pen(SystemColors.ControlDarkDark, 3)) g.DrawEllipse(pen, space);
+                    using (SolidBrush brush = new SolidBrush(SystemColors.ControlDarkDark)) g.FillEllipse(brush, space);
                     if (m_pressed) ShowLight(space, g);
                     space.Offset(-1, -1);
-                    g.DrawEllipse(new Pen(SystemColors.ControlDark, 2), space);
+                    using (Pen pen = new Pen(SystemColors.ControlDark, 2)) g.DrawEllipse(pen, space);
                     space.Offset(-1, -1);
-                    g.DrawEllipse(new Pen(SystemColors.ControlLight, 1), space);
+                    using (Pen pen = new Pen(SystemColors.ControlLight, 1)) g.DrawEllipse(pen, space);
                     space.Inflate(-1, -1);
                     if (!m_pressed) ShowLight(space, g);
-                    g.DrawEllipse(new Pen(SystemColors.ControlLightLight, 2), space);
+                    using (Pen pen = new Pen(SystemColors.ControlLightLight, 2)) g.DrawEllipse(pen, space);
                     break;
                 case Shape.Rectangle:
-                    g.DrawRectangle(new Pen(SystemColors.ControlDarkDark, 3), space);
-                    g.FillRectangle(new SolidBrush(SystemColors.ControlDarkDark), space);
+                    using (Pen pen = new Pen(SystemColors.ControlDarkDark, 3)) g.DrawRectangle(pen, space);
+                    using (SolidBrush brush = new SolidBrush(SystemColors.ControlDarkDark)) g.FillRectangle(brush, space);
                     if (m_pressed) ShowLight(space, g);
                     space.Offset(-1, -1);
-                    g.DrawRectangle(new Pen(SystemColors.ControlDark, 2), space);
+                    using (Pen pen = new Pen(SystemColors.ControlDark, 2)) g.DrawRectangle(pen, space);
                     space.Offset(-1, -1);
-                    g.DrawRectangle(new Pen(SystemColors.ControlLight, 1), space);
+                    using (Pen pen = new Pen(SystemColors.ControlLight, 1)) g.DrawRectangle(pen, space);
                     space.Inflate(-1, -1);
                     if (!m_pressed) ShowLight(space, g);
-                    g.DrawRectangle(new Pen(SystemColors.ControlLightLight, 2), space);
+                    using (Pen pen = new Pen(SystemColors.ControlLightLight, 2)) g.DrawRectangle(pen, space);
                     break;
             }
         }
@@ -822,20 +823,20 @@ namespace GARRILIX.SimPanel.GUI.Controls
             flangeSpace.X += (flangeSpace.Width/2) - 5;
             flangeSpace.Width = 10;
 
-            g.DrawEllipse(new Pen(SystemColors.ControlDarkDark, 2), flangeSpace);
+            using (Pen pen = new Pen(SystemColors.ControlDarkDark, 2)) g.DrawEllipse(pen, flangeSpace);
             dirx -= stepx; diry -= stepy;
             flangeSpace.Offset((int)dirx,(int)diry);
-            g.DrawEllipse(new Pen(SystemColors.ControlDark, 2), flangeSpace);
+            using (Pen pen = new Pen(SystemColors.ControlDark, 2)) g.DrawEllipse(pen, flangeSpace);
             dirx -= stepx; diry -= stepy;
             flangeSpace.Offset((int)dirx,(int)diry);
-            g.FillEllipse(new SolidBrush(SystemColors.ControlLight), flangeSpace);
+            using (SolidBrush brush = new SolidBrush(SystemColors.ControlLight)) g.FillEllipse(brush, flangeSpace);
             ShowLight(flangeSpace, g);
-            g.DrawEllipse(new Pen(SystemColors.ControlLightLight, 1), flangeSpace);
+            using (Pen pen = new Pen(SystemColors.ControlLightLight, 1)) g.DrawEllipse(pen, flangeSpace);
             // This narrows the ellipse into the bright pointer bar and moves it towards the top of
             // the flange, so the bar shows the selected direction.
             flangeSpace.Inflate(-3, -Height/4);
             flangeSpace.Offset(0, -Height/4);
-            g.FillRectangle(new SolidBrush(SystemColors.ControlLightLight), flangeSpace);
+            using (SolidBrush brush = new SolidBrush(SystemColors.ControlLightLight)) g.FillRectangle(brush, flangeSpace);
         }
 
         private void ShowLight(Rectangle rect, Graphics g)
@@ -848,7 +849,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
                 case Shape.Ellipse:
                     if (m_illuminated)
                     {
-                        g.FillEllipse(new SolidBrush(ForeColor), rect);
+                        using (SolidBrush light = new SolidBrush(ForeColor)) g.FillEllipse(light, rect);
                         // The hatch veil is lighter when the output is on (alpha 100 and 0) and
                         // more opaque when it is off (alpha 180 and 200), so the lamp looks lit or
                         // dim in its own ForeColor.
@@ -856,24 +857,26 @@ namespace GARRILIX.SimPanel.GUI.Controls
                         Color color2 = Color.FromArgb(m_light ? 0 : 200, SystemColors.Control);
                         Brush brush = new HatchBrush(HatchStyle.DiagonalCross, color1, color2);
                         g.FillEllipse(brush, rect);
+                        brush.Dispose();
                     }
                     else
                     {
-                        g.FillEllipse(new SolidBrush(ForeColor), rect);
+                        using (SolidBrush light = new SolidBrush(ForeColor)) g.FillEllipse(light, rect);
                     }
                     break;
                 case Shape.Rectangle:
                     if (m_illuminated)
                     {
-                        g.FillRectangle(new SolidBrush(ForeColor), rect);
+                        using (SolidBrush light = new SolidBrush(ForeColor)) g.FillRectangle(light, rect);
                         Color color1 = Color.FromArgb(m_light ? 100 : 180, SystemColors.Control);
                         Color color2 = Color.FromArgb(m_light ? 0 : 200, SystemColors.Control);
                         Brush brush = new HatchBrush(HatchStyle.DiagonalCross, color1, color2);
                         g.FillRectangle(brush, rect);
+                        brush.Dispose();
                     }
                     else
                     {
-                        g.FillRectangle(new SolidBrush(ForeColor), rect);
+                        using (SolidBrush light = new SolidBrush(ForeColor)) g.FillRectangle(light, rect);
                     }
                     break;
             }

@@ -289,9 +289,9 @@ namespace GARRILIX.SimPanel.GUI.Controls
 
 		protected override void OnClick(EventArgs e) 
 		{ // method OnClick
-			if(DesignerMode == false) 
+			// At run time a label whose selector was never resolved does nothing.
+			if(DesignerMode == false && m_parentSelector != null) 
 			{ // code block
-				// At run time a click throws if no selector was ever resolved.
 				m_parentSelector.SelectorState = m_state;
 			} // code block
 		} // method OnClick

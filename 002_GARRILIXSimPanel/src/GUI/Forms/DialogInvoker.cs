@@ -38,8 +38,8 @@ namespace GARRILIX.SimPanel.GUI.Forms
         }
 
         /// <summary>
-        /// Blocks the calling thread until the form is hidden; the worker thread spins on Visible
-        /// without pumping messages.
+        /// Blocks the calling thread until the form is hidden; the worker thread pumps the form's
+        /// messages while it waits on Visible.
         /// </summary>
         public static void ShowForm(System.Windows.Forms.Form form)
         {
@@ -50,7 +50,7 @@ namespace GARRILIX.SimPanel.GUI.Forms
             {
                 form.Show();
                 while (form.Visible)
-                { }
+                { Application.DoEvents(); }
             };
             Thread newThread = new Thread(threadDelegate);
             newThread.SetApartmentState(ApartmentState.STA);

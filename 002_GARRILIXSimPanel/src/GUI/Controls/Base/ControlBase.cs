@@ -125,6 +125,9 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
             {
                 if ( this.Parent != null )
                     this.Parent.Controls.Remove( this );
+                // The container owns the context menu.
+                if ( this.components != null )
+                    this.components.Dispose();
             }
             base.Dispose( disposing );
         }
@@ -580,7 +583,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                 case Shape.Ellipse:
                     // The ellipse is widened by half a pixel on each side so the region covers the
                     // anti-aliased rim drawn in OnPaint.
-                    gp.AddEllipse(-0.5f - inflate - offset.X, -0.5f - inflate - offset.Y, 0.5f + this.Width + inflate * 2, 0.5f + this.Height + inflate * 2);
+                    gp.AddEllipse(-0.5f - inflate - offset.X, -0.5f - inflate - offset.Y, 1f + this.Width + inflate * 2, 1f + this.Height + inflate * 2);
                     break;
                 case Shape.Rectangle:
                     gp.AddRectangle(new Rectangle(-inflate - offset.X, -inflate - offset.Y, this.Width + inflate * 2, this.Height + inflate * 2));
@@ -591,7 +594,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                     // children.
                     return null;
             }
-            return new Region(gp);
+            using (gp) return new Region(gp);
         }
 
         public virtual void UpdateRegion()
@@ -604,9 +607,13 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                 // therefore clipped to just inside its parent's outline.
                 Region parentRegion = ( (ControlBase)this.Parent ).GetRegion( this.Location , -1 );
                 if ( parentRegion != null )
-                    region.Intersect( parentRegion ); // Overlapping part of normal an parent area
+                    using ( parentRegion ) region.Intersect( parentRegion ); // Overlapping part of normal an parent area
             }
+            // The region replaced is disposed.
+            Region oldRegion = this.Region;
             this.Region = region;
+            if ( oldRegion != null )
+                oldRegion.Dispose();
         }
 
         // Reference to the active control
@@ -784,11 +791,11 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                 // about the panel center rather than its top-left corner.
                 actualPoint.Offset( new Point( -ControlBase.m_rootControl.Width / 2 , -ControlBase.m_rootControl.Height / 2 ) );
 
-                // Snapping works in root-centered coordinates. Half a step is subtracted, then the
-                // value is truncated to a multiple of the step. For example, with a step of 10, 23
-                // becomes (23-5)/10 = 1.8, then 1, then 10. The int cast truncates toward zero. A
-                // step of 0 would divide by zero.
-                Point roundedPoint = new Point( ( (int)( ( actualPoint.X - 0.5f * LocationGridStep ) / LocationGridStep ) ) * LocationGridStep , ( (int)( ( actualPoint.Y - 0.5f * LocationGridStep ) / LocationGridStep ) ) * LocationGridStep );
+                // Snapping works in root-centered coordinates. Half a step is added, then the
+                // value is floored to a multiple of the step, which gives the nearest grid point.
+                // For example, with a step of 10, 23 becomes (23+5)/10 = 2.8, then 2, then 20, and
+                // -23 becomes -20. A step of 0 would divide by zero.
+                Point roundedPoint = new Point( ( (int)Math.Floor( ( actualPoint.X + 0.5f * LocationGridStep ) / LocationGridStep ) ) * LocationGridStep , ( (int)Math.Floor( ( actualPoint.Y + 0.5f * LocationGridStep ) / LocationGridStep ) ) * LocationGridStep );
                 roundedPoint.Offset( new Point( ControlBase.m_rootControl.Width / 2 , ControlBase.m_rootControl.Height / 2 ) );
                 // The snapped point is converted back, so the result is in this control's parent
                 // coordinates, which is what Center expects.
@@ -1198,7 +1205,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
             // paints controls that have none yet (Windows keeps them hidden), so those are skipped.
             if ( this.Parent == null )
                 return;
-            e.Graphics.FillRectangle( new SolidBrush( this.Parent.ForeColor ) , this.ClientRectangle );
+            using ( SolidBrush brush = new SolidBrush( this.Parent.ForeColor ) ) e.Graphics.FillRectangle( brush , this.ClientRectangle );
 
             // We use a higher-quality mode for drawing the control itself
             e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
@@ -1582,8 +1589,8 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
         {
             if ( this.DesignerMode )
             {
-                // Control key on hover
-                if ( this.ProcessArrowKey( m.WParam.ToInt32() ) )
+                // Control key on hover; only the key's press moves, not its release or character
+                if ( m.Msg == 0x100 && this.ProcessArrowKey( m.WParam.ToInt32() ) )
                     return ( true );
             }
             return base.ProcessKeyPreview( ref m );

@@ -69,8 +69,8 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
         {
             base.OnPaint(e);
             // Two lines, dark then light, draw a one-pixel etched separator along the top edge.
-            e.Graphics.DrawLine(new Pen(SystemColors.ControlDark), new Point(0, 0), new Point(Width, 0));
-            e.Graphics.DrawLine(new Pen(SystemColors.ControlLight), new Point(0, 1), new Point(Width, 1));
+            using (Pen pen = new Pen(SystemColors.ControlDark)) e.Graphics.DrawLine(pen, new Point(0, 0), new Point(Width, 0));
+            using (Pen pen = new Pen(SystemColors.ControlLight)) e.Graphics.DrawLine(pen, new Point(0, 1), new Point(Width, 1));
         }
         #endregion
 
