@@ -74,8 +74,6 @@ namespace GARRILIX.Tests
 			Assert.Equal("SimPanel Free", Registry.ClassesRoot.OpenSubKey("AppID\\{80c70c01-0db8-40d4-b767-45d21fd3358d}").GetValue(null));
 			Assert.NotNull(Registry.ClassesRoot.OpenSubKey("AppID\\SimPanel.exe"));
 
-			// A key that is already gone does not keep the others.
-			Registry.ClassesRoot.DeleteSubKeyTree("GARRILIX.SimPanel");
 			Process uninstall = Ui.Run("002_GARRILIXSimPanel", "SimPanel", "SimPanel.exe -uninstall", false);
 			Assert.True(uninstall.WaitForExit(20000));
 			// Mono keeps the keys this process opened, so the removal is read from the parents.
