@@ -15,7 +15,7 @@ namespace GARRILIX.SimPanel.COM
 {
 	/// <summary>
 	/// Base for COM-created objects: each live instance holds one count on ClassFactory, taken at
-	/// construction and given back on finalization.
+	/// construction and given back on finalization, or earlier by ISimPanel.Exit.
 	/// </summary>
 	[ComVisible(false)]
 	public abstract class ComRefCounter

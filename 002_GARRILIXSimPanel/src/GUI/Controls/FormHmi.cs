@@ -145,10 +145,10 @@ namespace GARRILIX.SimPanel.GUI.Controls
             SizeF s = g.MeasureString(Text, Font);
 
             using (SolidBrush brush = new SolidBrush(SystemColors.ControlDarkDark))
-            g.DrawString(Text, Font, brush,
-                wmod * 5 - (float) (s.Width / 2),
-                hmod * 5
-                );
+                g.DrawString(Text, Font, brush,
+                    wmod * 5 - (float) (s.Width / 2),
+                    hmod * 5
+                    );
         }
         #endregion
     }
