@@ -64,7 +64,7 @@ namespace GARRILIX.Tests
 		public void InstallWritesAndUninstallRemovesTheRegistration()
 		{
 			string clsid = "CLSID\\{80c70c01-0db8-40d4-b767-45d21fd3358d}";
-			Process install = Ui.Run("002_GARRILIXSimPanel", "SimPanel", "SimPanel.exe -install", false);
+			Process install = Ui.Run("GARRILIX.SimPanel", "SimPanel", "SimPanel.exe -install", false);
 			Assert.True(install.WaitForExit(20000));
 			string exe = Path.Combine(Path.GetDirectoryName(install.StartInfo.FileName), "SimPanel.exe");
 			Assert.Equal("{80c70c01-0db8-40d4-b767-45d21fd3358d}", Registry.ClassesRoot.OpenSubKey("GARRILIX.SimPanel\\CLSID").GetValue(null));
@@ -74,7 +74,7 @@ namespace GARRILIX.Tests
 			Assert.Equal("SimPanel Free", Registry.ClassesRoot.OpenSubKey("AppID\\{80c70c01-0db8-40d4-b767-45d21fd3358d}").GetValue(null));
 			Assert.NotNull(Registry.ClassesRoot.OpenSubKey("AppID\\SimPanel.exe"));
 
-			Process uninstall = Ui.Run("002_GARRILIXSimPanel", "SimPanel", "SimPanel.exe -uninstall", false);
+			Process uninstall = Ui.Run("GARRILIX.SimPanel", "SimPanel", "SimPanel.exe -uninstall", false);
 			Assert.True(uninstall.WaitForExit(20000));
 			// Mono keeps the keys this process opened, so the removal is read from the parents.
 			Func<RegistryKey, string, bool> has = (key, name) => Array.Exists(key.GetSubKeyNames(), n => n.Equals(name, StringComparison.OrdinalIgnoreCase));

@@ -42,7 +42,7 @@ namespace GARRILIX.Tests
 
 		static Process Start(string args)
 		{
-			return Ui.Run("002_GARRILIXSimPanel", "SimPanel", "SimPanel.exe " + args, false);
+			return Ui.Run("GARRILIX.SimPanel", "SimPanel", "SimPanel.exe " + args, false);
 		}
 
 		// Job 1: the editor starts empty or with -edit FILE; a second copy is refused.
