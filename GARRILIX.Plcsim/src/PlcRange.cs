@@ -77,9 +77,9 @@ namespace GARRILIX.Plcsim
 			// length 4 extends the length to 18.
 			m_byteOffset      = (m_byteOffset < item.ByteOffset ? m_byteOffset : item.ByteOffset);			// min offset of the two items
 			m_byteLength     += (oldByteOffset - m_byteOffset);											// increase data block length by lower part
-			int oldByteLength = m_byteOffset + m_byteLength;
-			int newByteLength = (m_byteOffset + m_byteLength < item.ByteOffset + item.ByteLength? item.ByteOffset + item.ByteLength : m_byteOffset + m_byteLength);
-			m_byteLength     += (newByteLength - oldByteLength);										// increase data block length by higher part
+			int oldByteEnd = m_byteOffset + m_byteLength;
+			int newByteEnd = (m_byteOffset + m_byteLength < item.ByteOffset + item.ByteLength? item.ByteOffset + item.ByteLength : m_byteOffset + m_byteLength);
+			m_byteLength     += (newByteEnd - oldByteEnd);										// increase data block length by higher part
 			m_itemList.Add(item);
 			item.AddToRange(this);
 			// The cache is reallocated and zeroed, so cached values are lost until the next Read.
@@ -238,10 +238,10 @@ namespace GARRILIX.Plcsim
 			}
 			else if (typeof(System.Int16).IsInstanceOfType(result))
 			{
-				UInt16 dword = (ushort)((Int16)result);
-				m_cacheArray[byteOffset + 1] = (byte)(dword - ((dword / 256) * 256));
-				dword = (ushort)(dword / 256);
-				m_cacheArray[byteOffset    ] = (byte)(dword - ((dword / 256) * 256));
+				UInt16 word = (ushort)((Int16)result);
+				m_cacheArray[byteOffset + 1] = (byte)(word - ((word / 256) * 256));
+				word = (ushort)(word / 256);
+				m_cacheArray[byteOffset    ] = (byte)(word - ((word / 256) * 256));
 				return true;
 			}
 			else if (typeof(System.Int32).IsInstanceOfType(result))

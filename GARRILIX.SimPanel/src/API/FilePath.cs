@@ -22,14 +22,14 @@ namespace GARRILIX.SimPanel.API
         public static String GetRelativePath(String filePath1, String filePath2)
         {
             // The buffer holds 260 characters, the classic MAX_PATH limit.
-            StringBuilder _Builder = new StringBuilder(260);
+            StringBuilder builder = new StringBuilder(260);
             // Attribute value 0 tells the API to treat both paths as files, not directories.
-            UInt32 _FromType = 0;
-            UInt32 _ToType = 0;
-            Boolean _Succeeded = PathRelativePathTo(_Builder, filePath1, _FromType, filePath2, _ToType);
+            UInt32 fromType = 0;
+            UInt32 toType = 0;
+            Boolean succeeded = PathRelativePathTo(builder, filePath1, fromType, filePath2, toType);
             // If no relative path exists, for example when the files are on different drives, the
             // absolute target is returned instead.
-            return _Succeeded ? _Builder.ToString() : filePath2;
+            return succeeded ? builder.ToString() : filePath2;
         }
     }
 }

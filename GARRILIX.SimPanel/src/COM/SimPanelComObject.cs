@@ -52,7 +52,7 @@ namespace GARRILIX.SimPanel.COM
 	{
 		public const string CLSID_SimPanelCom = "80C70C01-0DB8-40d4-B767-45D21FD3358D";
 		public const string IID_ISimPanel = "C3481CB4-F6B5-408c-B37D-2012069F701E";
-		public const string IID_ISimpanelEvents = "501D2BC9-F6DC-4d82-8A56-C1D6940C9780";
+		public const string IID_ISimPanelEvents = "501D2BC9-F6DC-4d82-8A56-C1D6940C9780";
 		public const string ProgId_SimPanelCom = "GARRILIX.SimPanel";
 
 		private static string m_launchProjectPath = ""; // Protected by monitor

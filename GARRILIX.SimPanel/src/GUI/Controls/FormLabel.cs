@@ -59,7 +59,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 		{ // method WriteXml
 			writer.WriteStartElement(XmlNodeName);
                 WriteXmlCenter(writer);
-                WtiteXmlLabel(writer);
+                WriteXmlLabel(writer);
                 WriteXmlColor(writer);
                 WriteXmlFont(writer);
                 WriteXmlFixed(writer);
@@ -146,7 +146,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 			UpdateLocation();
 		} // method UpdateText
 
-        protected void WtiteXmlLabel(XmlWriter writer)
+        protected void WriteXmlLabel(XmlWriter writer)
         {
             writer.WriteAttributeString(XML_ATTR_LABEL, Text);
         } // method WriteXmlLabel

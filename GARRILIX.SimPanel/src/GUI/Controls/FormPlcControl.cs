@@ -22,7 +22,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
         private const string XML_ATTR_SELECTOR_STATES    = "states";
         private const string XML_ATTR_SELECTOR_TEXT_OFFSET = "textOffset";
 
-        private const int m_buttonMargin = 5;
+        private const int BUTTON_MARGIN = 5;
 
         public FormPlcControl()
             : this(SystemColors.Control, 60, RoundControlType.NewIndicator(Shape.Ellipse), null)
@@ -769,7 +769,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
             // Drawing order makes a raised or sunken look. A pressed lamp is drawn on the dark
             // base before the highlight rings are shifted up and left. An unpressed lamp is drawn
             // after the shift, on top and 2 px higher.
-            Rectangle space = new Rectangle(m_buttonMargin, m_buttonMargin, m_diameter, m_diameter);
+            Rectangle space = new Rectangle(BUTTON_MARGIN, BUTTON_MARGIN, m_diameter, m_diameter);
             switch (Shape)
             {
                 case Shape.Ellipse:

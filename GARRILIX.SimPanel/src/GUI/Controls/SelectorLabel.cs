@@ -74,7 +74,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 				writer.WriteAttributeString(XML_ATTR_RADIUS_OFFSET, RadiusOffset.ToString());
 				writer.WriteAttributeString(XML_ATTR_SELECTOR_ID, SelectorID.ToString());
 
-				WtiteXmlLabel(writer);
+				WriteXmlLabel(writer);
 				WriteXmlColor(writer);
 				WriteXmlFont(writer);
 			writer.WriteEndElement();
@@ -184,9 +184,8 @@ namespace GARRILIX.SimPanel.GUI.Controls
 				} // code block
 				// The point is computed in selector coordinates and then moved into this label's
 				// coordinate space.
-				Point db = m_parentSelector.LocalToGlobal(parentPoint);
-				Point tb = GlobalToLocal(db);
-				return tb;
+				Point globalPoint = m_parentSelector.LocalToGlobal(parentPoint);
+				return GlobalToLocal(globalPoint);
 			} // class Center
 			// The setter ignores the value, because the position is always derived from the
 			// selector.

@@ -55,9 +55,9 @@ namespace GARRILIX.SimPanel.GUI.Forms
         private System.Windows.Forms.Label         labelTextOffset;
         private System.Windows.Forms.GroupBox      groupBoxSelectorTextLayout;
         private System.Windows.Forms.TextBox       textBoxAngleOffset;
-        private System.Windows.Forms.Label         label1;
+        private System.Windows.Forms.Label         labelAngleOffset;
         private System.Windows.Forms.CheckBox      checkBoxHmiSizeAutodetect;
-        private System.Windows.Forms.Label         label2;
+        private System.Windows.Forms.Label         labelRadiusOffset;
         private System.Windows.Forms.TextBox       textBoxRadiusOffset;
         private System.Windows.Forms.DataGridViewTextBoxColumn indexDataGridViewTextBoxColumn;
         private System.Windows.Forms.DataGridViewTextBoxColumn Type;
@@ -120,9 +120,9 @@ namespace GARRILIX.SimPanel.GUI.Forms
             this.buttonClose = new System.Windows.Forms.Button();
             this.flowLayoutPanel = new System.Windows.Forms.FlowLayoutPanel();
             this.groupBoxSelectorTextLayout = new System.Windows.Forms.GroupBox();
-            this.label2 = new System.Windows.Forms.Label();
+            this.labelRadiusOffset = new System.Windows.Forms.Label();
             this.textBoxRadiusOffset = new System.Windows.Forms.TextBox();
-            this.label1 = new System.Windows.Forms.Label();
+            this.labelAngleOffset = new System.Windows.Forms.Label();
             this.textBoxAngleOffset = new System.Windows.Forms.TextBox();
             this.panelButton = new System.Windows.Forms.Panel();
             this.groupBoxShape.SuspendLayout();
@@ -269,7 +269,7 @@ namespace GARRILIX.SimPanel.GUI.Forms
             this.buttonFontSelect.TabIndex = 0;
             this.buttonFontSelect.Text = "Font...";
             this.buttonFontSelect.UseVisualStyleBackColor = true;
-            this.buttonFontSelect.Click += new System.EventHandler( this.button1_Click );
+            this.buttonFontSelect.Click += new System.EventHandler( this.buttonFontSelect_Click );
             // 
             // groupBoxSelector
             // 
@@ -559,9 +559,9 @@ namespace GARRILIX.SimPanel.GUI.Forms
             // 
             // groupBoxSelectorTextLayout
             // 
-            this.groupBoxSelectorTextLayout.Controls.Add( this.label2 );
+            this.groupBoxSelectorTextLayout.Controls.Add( this.labelRadiusOffset );
             this.groupBoxSelectorTextLayout.Controls.Add( this.textBoxRadiusOffset );
-            this.groupBoxSelectorTextLayout.Controls.Add( this.label1 );
+            this.groupBoxSelectorTextLayout.Controls.Add( this.labelAngleOffset );
             this.groupBoxSelectorTextLayout.Controls.Add( this.textBoxAngleOffset );
             this.groupBoxSelectorTextLayout.Location = new System.Drawing.Point( 3, 318 );
             this.groupBoxSelectorTextLayout.Name = "groupBoxSelectorTextLayout";
@@ -570,14 +570,14 @@ namespace GARRILIX.SimPanel.GUI.Forms
             this.groupBoxSelectorTextLayout.TabStop = false;
             this.groupBoxSelectorTextLayout.Text = "SelectorText Layout";
             // 
-            // label2
+            // labelRadiusOffset
             // 
-            this.label2.AutoSize = true;
-            this.label2.Location = new System.Drawing.Point( 126, 22 );
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size( 69, 13 );
-            this.label2.TabIndex = 8;
-            this.label2.Text = "Radius offset";
+            this.labelRadiusOffset.AutoSize = true;
+            this.labelRadiusOffset.Location = new System.Drawing.Point( 126, 22 );
+            this.labelRadiusOffset.Name = "labelRadiusOffset";
+            this.labelRadiusOffset.Size = new System.Drawing.Size( 69, 13 );
+            this.labelRadiusOffset.TabIndex = 8;
+            this.labelRadiusOffset.Text = "Radius offset";
             // 
             // textBoxRadiusOffset
             // 
@@ -587,14 +587,14 @@ namespace GARRILIX.SimPanel.GUI.Forms
             this.textBoxRadiusOffset.TabIndex = 7;
             this.textBoxRadiusOffset.TextChanged += new System.EventHandler( this.textBoxRadiusOffset_TextChanged );
             // 
-            // label1
+            // labelAngleOffset
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point( 6, 22 );
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size( 63, 13 );
-            this.label1.TabIndex = 6;
-            this.label1.Text = "Angle offset";
+            this.labelAngleOffset.AutoSize = true;
+            this.labelAngleOffset.Location = new System.Drawing.Point( 6, 22 );
+            this.labelAngleOffset.Name = "labelAngleOffset";
+            this.labelAngleOffset.Size = new System.Drawing.Size( 63, 13 );
+            this.labelAngleOffset.TabIndex = 6;
+            this.labelAngleOffset.Text = "Angle offset";
             // 
             // textBoxAngleOffset
             // 
@@ -938,9 +938,9 @@ namespace GARRILIX.SimPanel.GUI.Forms
             {
                 // The file is stored relative to the project path, so the panel can still find it
                 // after the project folder moves. The control's Text holds that path.
-                string fullFileName = API.FilePath.GetRelativePath(m_control.ProjectPath, dlg.FileName);
-                textBoxHmi.Text = fullFileName;
-                m_control.Text = fullFileName;
+                string relativeFileName = API.FilePath.GetRelativePath(m_control.ProjectPath, dlg.FileName);
+                textBoxHmi.Text = relativeFileName;
+                m_control.Text = relativeFileName;
                 m_control.Invalidate();
             }
         }
@@ -991,7 +991,7 @@ namespace GARRILIX.SimPanel.GUI.Forms
         /// <summary>
         /// Opens on the control's current font. Cancelling leaves it unchanged.
         /// </summary>
-        private void button1_Click( object sender, EventArgs e )
+        private void buttonFontSelect_Click( object sender, EventArgs e )
         {
             FontDialog dlg = new FontDialog();
             dlg.Font = m_control.Font;

@@ -365,7 +365,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
             set
             {
                 // Move children if applicable
-                Point oldCenter = new Point( value.X - this.m_center.X , value.Y - this.m_center.Y );
+                Point centerShift = new Point( value.X - this.m_center.X , value.Y - this.m_center.Y );
 
                 // Update center of this control
                 this.m_center = value;
@@ -378,7 +378,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                     // ControlBase.
                     foreach ( ControlBase c in this.Controls )
                         if ( !c.Fixed )
-                            c.Center = new Point( c.Center.X - oldCenter.X , c.Center.Y - oldCenter.Y );
+                            c.Center = new Point( c.Center.X - centerShift.X , c.Center.Y - centerShift.Y );
                 }
             }
         }
@@ -406,7 +406,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
             set
             {
                 // Control origin refers to control center
-                Point origin = new Point( ( m_moveSign.X < 0 ) ? ( value.Width - base.Size.Width ) : 0 , ( m_moveSign.Y < 0 ) ? ( value.Height - base.Size.Height ) : 0 );
+                Point originShift = new Point( ( m_moveSign.X < 0 ) ? ( value.Width - base.Size.Width ) : 0 , ( m_moveSign.Y < 0 ) ? ( value.Height - base.Size.Height ) : 0 );
 
                 // Define new size and update derivatives
                 base.Size = value;
@@ -415,7 +415,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                 this.m_center = new Point( Left + value.Width / 2 , Top + value.Height / 2 );
                 // The stored origin shifts by the same amount as the children, so XML positions
                 // read back later still line up with them.
-                this.m_origin = new Point( this.m_origin.X + origin.X , this.m_origin.Y + origin.Y );
+                this.m_origin = new Point( this.m_origin.X + originShift.X , this.m_origin.Y + originShift.Y );
                 UpdateRadius();
 
                 // Move other children
@@ -427,7 +427,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                         c = (ControlBase)t;
 
                         // Align location
-                        c.Center = new Point( c.Center.X + origin.X , c.Center.Y + origin.Y );
+                        c.Center = new Point( c.Center.X + originShift.X , c.Center.Y + originShift.Y );
                         c.Invalidate();
                     }
                 }
@@ -782,7 +782,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
         }
 
         // Define global/local coordinates
-        protected Point LocationGrigPoint( Point point )
+        protected Point LocationGridPoint( Point point )
         {
             if ( ControlBase.m_rootControl != null )
             {
@@ -925,8 +925,8 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
         {
             if ( gp != null )
             {
-                Rectangle t1Rectangle = ShiftAndInflateRectangle( r , offset , inflate );
-                gp.AddEllipse( t1Rectangle.Left - 0.5f , t1Rectangle.Top - 0.5f , t1Rectangle.Width + 1 , t1Rectangle.Height + 1 );
+                Rectangle shiftedRectangle = ShiftAndInflateRectangle( r , offset , inflate );
+                gp.AddEllipse( shiftedRectangle.Left - 0.5f , shiftedRectangle.Top - 0.5f , shiftedRectangle.Width + 1 , shiftedRectangle.Height + 1 );
             }
         }
 
@@ -935,8 +935,8 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
         {
             if ( gp != null )
             {
-                Rectangle t1Rectangle = ShiftAndInflateRectangle( r , offset , inflate );
-                gp.AddRectangle( new Rectangle( t1Rectangle.Location , new Size( t1Rectangle.Width + 1 , t1Rectangle.Height + 1 ) ) );
+                Rectangle shiftedRectangle = ShiftAndInflateRectangle( r , offset , inflate );
+                gp.AddRectangle( new Rectangle( shiftedRectangle.Location , new Size( shiftedRectangle.Width + 1 , shiftedRectangle.Height + 1 ) ) );
             }
         }
 
@@ -1265,7 +1265,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                     if ( this.Cursor == Cursors.Cross )
                     {
                         // Place control at required location relative to this control by raising it to the surface
-                        this.NewControl.Center = LocationGrigPoint( new Point( e.X , e.Y ) );
+                        this.NewControl.Center = LocationGridPoint( new Point( e.X , e.Y ) );
                         // Adding the control before calling Update(true) gives it a parent. Update
                         // then walks up through the new parents, and UpdateConsistency runs on the
                         // whole tree afterwards.
@@ -1338,7 +1338,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                         this.Cursor = Cursors.Arrow;
 
                     // Update status strip
-                    UpdateStatusStrip( this , LocationGrigPoint( new Point( e.X , e.Y ) ) );
+                    UpdateStatusStrip( this , LocationGridPoint( new Point( e.X , e.Y ) ) );
                 }
                 else
                 { 
@@ -1353,7 +1353,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                                 // The new center keeps the offset between the cursor and the point
                                 // where the drag started, so the control does not jump to put its
                                 // center under the cursor. The result is then snapped to the grid.
-                                control.Center = control.LocationGrigPoint( new Point( e.X + control.Center.X - this.m_moveStart.X , e.Y + control.Center.Y - this.m_moveStart.Y ) );
+                                control.Center = control.LocationGridPoint( new Point( e.X + control.Center.X - this.m_moveStart.X , e.Y + control.Center.Y - this.m_moveStart.Y ) );
                                 UpdateStatusStrip( this.Parent , this.Center );
                                 this.UpdateModified();
                                 control.Update( true );
@@ -1448,18 +1448,18 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                             // of the right edge, near a handle, and it selects horizontal
                             // resizing. Symmetrical controls offer only the left edge, because
                             // they grow on both sides anyway.
-                            bool mT = ( ( e.X < 4 ) || ( ( e.X > this.Width - 5 ) && !this.Symmetrical ) ) && ( Math.Min( Math.Min( Math.Abs( relY ) , Math.Abs( relY - 50 ) ) , Math.Abs( relY - 100 ) ) < 15 );
+                            bool sizeWE = ( ( e.X < 4 ) || ( ( e.X > this.Width - 5 ) && !this.Symmetrical ) ) && ( Math.Min( Math.Min( Math.Abs( relY ) , Math.Abs( relY - 50 ) ) , Math.Abs( relY - 100 ) ) < 15 );
                             // This is the same test for the top and bottom edges, and it selects
                             // vertical resizing. When both tests match, at a corner, SizeAll
                             // resizes in both directions.
-                            bool mL = ( ( e.Y < 4 ) || ( ( e.Y > this.Height - 5 ) && !this.Symmetrical ) ) && ( Math.Min( Math.Min( Math.Abs( relX ) , Math.Abs( relX - 50 ) ) , Math.Abs( relX - 100 ) ) < 15 );
-                            if ( mT && mL )
+                            bool sizeNS = ( ( e.Y < 4 ) || ( ( e.Y > this.Height - 5 ) && !this.Symmetrical ) ) && ( Math.Min( Math.Min( Math.Abs( relX ) , Math.Abs( relX - 50 ) ) , Math.Abs( relX - 100 ) ) < 15 );
+                            if ( sizeWE && sizeNS )
                                 this.Cursor = Cursors.SizeAll;
                             else
-                                if ( mT )
+                                if ( sizeWE )
                                     this.Cursor = Cursors.SizeWE;
                                 else
-                                    if ( mL )
+                                    if ( sizeNS )
                                         this.Cursor = Cursors.SizeNS;
                                     else
                                         this.Cursor = Cursors.Arrow;
