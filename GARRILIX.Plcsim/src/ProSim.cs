@@ -427,8 +427,8 @@ namespace GARRILIX.Plcsim
 		//  ProSim plc data
 		//
 
-		private int m_updateMin = 10;
-		private int m_updateMax = 1000;
+		private int m_updateMin = Configuration.MinUpdateRate;
+		private int m_updateMax = Configuration.MaxUpdateRate;
 
 		private bool m_disposing = false;
 		private bool m_isConnected = false;

@@ -85,7 +85,7 @@ namespace GARRILIX.SimPanel
 				// exists. COM launches skip this check.
 				if (processes.Length > 1)
 				{
-					MessageBox.Show("Other instance of SimPanel is already running. Close it and try again", "SimPanel Free");
+					MessageBox.Show("Other instance of SimPanel is already running. Close it and try again", Configuration.ApplicationName);
 					return;
 				}
 

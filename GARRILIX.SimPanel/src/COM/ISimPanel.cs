@@ -8,7 +8,7 @@ namespace GARRILIX.SimPanel.COM
     /// through IDispatch.
     /// </summary>
     [ComVisible(true)]
-    [Guid("C3481CB4-F6B5-408c-B37D-2012069F701E")]
+    [Guid(SimPanelComObject.IID_ISimPanel)]
     [InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface ISimPanel
     {
@@ -31,7 +31,7 @@ namespace GARRILIX.SimPanel.COM
     /// stable because clients may bind to them.
     /// </summary>
     [ComVisible(true)]
-    [Guid("501D2BC9-F6DC-4d82-8A56-C1D6940C9780")]
+    [Guid(SimPanelComObject.IID_ISimPanelEvents)]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface ISimPanelEvents
     {

@@ -47,7 +47,7 @@ namespace GARRILIX.SimPanel.COM
 	[GuidAttribute(SimPanelComObject.CLSID_SimPanelCom)]
 	[ClassInterface( ClassInterfaceType.None), ComVisible( true )]
 	[ComSourceInterfaces(typeof(ISimPanelEvents ))]
-	[ProgId("GARRILIX.SimPanel")]
+	[ProgId(SimPanelComObject.ProgId_SimPanelCom)]
 	public class SimPanelComObject : ComRefCounter, ISimPanel
 	{
 		public const string CLSID_SimPanelCom = "80C70C01-0DB8-40d4-B767-45D21FD3358D";
@@ -315,7 +315,7 @@ namespace GARRILIX.SimPanel.COM
 					// Each registry block is separate, so a failure in one, such as missing
 					// rights, still lets the later ones run.
 					key = Registry.ClassesRoot.CreateSubKey(Marshal.GenerateProgIdForType(typeof(SimPanelComObject)));
-					key.SetValue(null, "SimPanel Free");
+					key.SetValue(null, Configuration.ApplicationName);
 					using (RegistryKey subKey = key.CreateSubKey("CLSID")) subKey.SetValue(null, Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
 					// CurVer points the version-independent ProgId at the ".1" ProgId written
 					// next.
@@ -330,7 +330,7 @@ namespace GARRILIX.SimPanel.COM
 				try
 				{
 					key = Registry.ClassesRoot.CreateSubKey(Marshal.GenerateProgIdForType(typeof(SimPanelComObject)) + ".1");
-					key.SetValue(null, "SimPanel Free");
+					key.SetValue(null, Configuration.ApplicationName);
 					using (RegistryKey subKey = key.CreateSubKey("CLSID")) subKey.SetValue(null, Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
 				}
 				catch {}
@@ -342,7 +342,7 @@ namespace GARRILIX.SimPanel.COM
 				try
 				{
 					key = Registry.ClassesRoot.CreateSubKey("CLSID\\" + Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
-					key.SetValue(null, "SimPanel Free");
+					key.SetValue(null, Configuration.ApplicationName);
 					key.SetValue("AppID", Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
 					key.CreateSubKey("Implemented Categories\\{62C8FE65-4EBB-45E7-B440-6E39B2CDBF29}").Close();
 					// LocalServer32 makes COM start this executable out of process. COM then
@@ -359,7 +359,7 @@ namespace GARRILIX.SimPanel.COM
 				try
 				{
 				    key = Registry.ClassesRoot.CreateSubKey("AppID\\" + Marshal.GenerateGuidForType(typeof(SimPanelComObject)).ToString("B"));
-				    key.SetValue(null, "SimPanel Free");
+				    key.SetValue(null, Configuration.ApplicationName);
 				    key.SetValue("RemoteServerName", Application.ProductName);
 				}
 				catch {}

@@ -270,7 +270,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
                     {
                         int size = int.Parse(reader.Value);
                         // filter to sensible values
-                        if (size < 20) size = 20;
+                        if (size < MIN_SIZE) size = MIN_SIZE;
                         if (size > 100) size = 100;
                         // save to object
                         Height = Width = size;

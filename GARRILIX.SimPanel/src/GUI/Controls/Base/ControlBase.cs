@@ -1531,22 +1531,22 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                          switch ( keyCode )
                          {
                              // Left
-                             case 37:
+                             case (int)Keys.Left:
                                  dPoint = new Point( -1 , 0 );
                                  break;
 
                              // Right
-                             case 39:
+                             case (int)Keys.Right:
                                  dPoint = new Point( 1 , 0 );
                                  break;
 
                              // Up
-                             case 38:
+                             case (int)Keys.Up:
                                  dPoint = new Point( 0 , -1 );
                                  break;
 
                              // Down 
-                             case 40:
+                             case (int)Keys.Down:
                                  dPoint = new Point( 0 , 1 );
                                  break;
 
