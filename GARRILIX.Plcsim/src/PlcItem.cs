@@ -170,7 +170,7 @@ namespace GARRILIX.Plcsim
 				}
 				else if (m_dataType == typeof(byte))
 				{
-					value = (byte)m_parentRange.CacheByte(m_byteOffset);
+					value = m_parentRange.CacheByte(m_byteOffset);
 				}
 				else if (m_dataType == typeof(sbyte))
 				{
@@ -218,7 +218,7 @@ namespace GARRILIX.Plcsim
 					Marshal.WriteByte(pFloat, 1, m_parentRange.CacheByte(m_byteOffset + 2));
 					Marshal.WriteByte(pFloat, 2, m_parentRange.CacheByte(m_byteOffset + 1));
 					Marshal.WriteByte(pFloat, 3, m_parentRange.CacheByte(m_byteOffset));
-					value = (float)result;
+					value = result;
 				}
 				else if (m_dataType == typeof(System.DateTime))
 				{
@@ -316,9 +316,9 @@ namespace GARRILIX.Plcsim
 				
 					// Each int is written as a double word, the first at the item offset and the
 					// second four bytes later.
-					plcValue = (int)dword1;
+					plcValue = dword1;
 					m_parentRange.Write(m_byteOffset, 0, ref plcValue);
-					plcValue = (int)dword2;
+					plcValue = dword2;
 					m_parentRange.Write(m_byteOffset + 4, 0, ref plcValue);
 				}
 				else if (!(dataType.IsArray))
@@ -343,12 +343,10 @@ namespace GARRILIX.Plcsim
 					else if (dataType == typeof(float))
 					{
 						float number = (float)value;
-						int    dword = 0;
 						IntPtr pFloat = new IntPtr(&number);
 						// The float's raw bits are written as a double word, e.g. 1.0f becomes
 						// 0x3F800000.
-						dword = Marshal.ReadInt32(pFloat);
-						plcValue = dword;
+						plcValue = Marshal.ReadInt32(pFloat);
 					}
 					else
 					{

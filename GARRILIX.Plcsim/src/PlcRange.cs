@@ -196,7 +196,7 @@ namespace GARRILIX.Plcsim
 					m_parentPlc.WriteFlagValue(  (ushort)(byteOffset), (ushort)(bitOffset), ref plcValue);
 					break;
 				case PlcAreaType.atDataBlock :
-					m_parentPlc.WriteDataBlockValue((int)(m_dataBlock), (ushort)(byteOffset), (ushort)(bitOffset), ref plcValue);
+					m_parentPlc.WriteDataBlockValue(m_dataBlock, (ushort)(byteOffset), (ushort)(bitOffset), ref plcValue);
 					break;
 				case PlcAreaType.atInput :
 					m_parentPlc.WriteInputPoint( (ushort)(byteOffset), (ushort)(bitOffset), ref plcValue);
@@ -248,11 +248,11 @@ namespace GARRILIX.Plcsim
 			{
 				UInt32 dword = (uint)((Int32)result);
 				m_cacheArray[byteOffset + 3] = (byte)(dword - ((dword / 256) * 256));
-				dword = (uint)(dword / 256);
+				dword = dword / 256;
 				m_cacheArray[byteOffset + 2] = (byte)(dword - ((dword / 256) * 256));
-				dword = (uint)(dword / 256);
+				dword = dword / 256;
 				m_cacheArray[byteOffset + 1] = (byte)(dword - ((dword / 256) * 256));
-				dword = (uint)(dword / 256);
+				dword = dword / 256;
 				m_cacheArray[byteOffset    ] = (byte)(dword - ((dword / 256) * 256));
 				return true;
 			}

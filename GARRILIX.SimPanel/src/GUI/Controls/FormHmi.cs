@@ -146,7 +146,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 
             using (SolidBrush brush = new SolidBrush(SystemColors.ControlDarkDark))
                 g.DrawString(Text, Font, brush,
-                    wmod * 5 - (float) (s.Width / 2),
+                    wmod * 5 - s.Width / 2,
                     hmod * 5
                     );
         }

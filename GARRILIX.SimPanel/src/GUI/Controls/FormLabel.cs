@@ -139,9 +139,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 			SizeF size = graphics.MeasureString(Text, Font, int.MaxValue, format);
 			format.Dispose();
 			graphics.Dispose();
-			int height = (int)size.Height;
-			int width = (int)size.Width;
-			Size = new Size(width, height);
+			Size = new Size((int)size.Width, (int)size.Height);
 			Center = center;
 			UpdateLocation();
 		} // method UpdateText

@@ -308,7 +308,6 @@ namespace GARRILIX.SimPanel.GUI.Controls
 		{
 			Rectangle arcRectangle = new Rectangle(0, 0, Width - 1, Height - 1);
 			int radius = RoundedRadius;
-			GraphicsPath shapePath = new GraphicsPath(FillMode.Winding);
 			SolidBrush brush = new SolidBrush(ForeColor);
 
 			switch(Shape)
@@ -367,7 +366,6 @@ namespace GARRILIX.SimPanel.GUI.Controls
 					break;
 			}		
 			brush.Dispose();
-			shapePath.Dispose();
 		}
 
 		protected override void OnMouseEnter(EventArgs e)

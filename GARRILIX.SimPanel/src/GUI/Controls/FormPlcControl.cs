@@ -593,13 +593,11 @@ namespace GARRILIX.SimPanel.GUI.Controls
         protected override void OnPaintAfterHoverFrame(Graphics g)
         {
             m_diameter = Width - 10;
-            GraphicsPath path = new GraphicsPath(FillMode.Winding);
             FormButton(g);
             if (m_type.Action == RoundControlType.ActionType.Selector)
             {
                 FormFlange(g);
             }
-            path.Dispose();
         }
 
         protected override void OnMouseDown(MouseEventArgs e)

@@ -168,7 +168,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 				Point center = m_parentSelector == null ? base.Center : m_parentSelector.Center;
 				// The knob's 0° points up, so 90° is subtracted to get the math angle. Example:
 				// start 0, step 30, state 2, offset 0 gives 60-90 = -30°.
-				double angle = m_parentSelector == null ? 0 : ((double)(-90 + m_parentSelector.SelectorStartAngle + m_state * m_parentSelector.SelectorAngleStep + AngleOffset)) * Math.PI / 180;
+				double angle = m_parentSelector == null ? 0 : (-90 + m_parentSelector.SelectorStartAngle + m_state * m_parentSelector.SelectorAngleStep + AngleOffset) * Math.PI / 180;
 				// The radius is the knob radius plus the text gap plus RadiusOffset, and half the
 				// label size is added along the same direction so the text sits outside the ring.
 				// Example: diameter 40, gap 10, offset 0 puts the radius at 30 plus half the label
@@ -224,7 +224,7 @@ namespace GARRILIX.SimPanel.GUI.Controls
 					// The offset is held within half a step each way so the label cannot cross
 					// into the neighbouring position. Example: step -30 gives a range of -15 to
 					// 15.
-					int maxValue = (int)((double)Math.Abs(m_parentSelector.SelectorAngleStep) / 2.0);
+					int maxValue = (int)(Math.Abs(m_parentSelector.SelectorAngleStep) / 2.0);
 					if(newValue > maxValue) 
 					{ // code block
 						newValue = maxValue;

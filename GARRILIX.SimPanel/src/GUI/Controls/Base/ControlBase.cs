@@ -1525,10 +1525,9 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                      {
                          // Define actual moving
                          Point dPoint = new Point( 0 , 0 );
-                         int keyCode = key;
                          // These are the Windows virtual-key codes for the left, up, right and
                          // down arrow keys, taken from the message's WParam.
-                         switch ( keyCode )
+                         switch ( key )
                          {
                              // Left
                              case (int)Keys.Left:
@@ -1557,10 +1556,9 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                          // Adjust mouse
                          if ( NewControl != null )
                          {
-                             Point tempPoint = Cursor.Position;
                              // The cursor is moved along with the control so that the next mouse
                              // move does not pull the control back.
-                             Cursor.Position = new Point( tempPoint.X + dPoint.X , Cursor.Position.Y + dPoint.Y );
+                             Cursor.Position = new Point( Cursor.Position.X + dPoint.X , Cursor.Position.Y + dPoint.Y );
                              // Update status strip
                              UpdateStatusStrip( this , Cursor.Position );
                          }
@@ -1568,8 +1566,7 @@ namespace GARRILIX.SimPanel.GUI.Controls.Base
                          {
                              // Move active control
 
-                             Point tempPoint = Cursor.Position;
-                             Cursor.Position = new Point( tempPoint.X + dPoint.X , Cursor.Position.Y + dPoint.Y );
+                             Cursor.Position = new Point( Cursor.Position.X + dPoint.X , Cursor.Position.Y + dPoint.Y );
                              // The arrow keys move the control by one pixel without grid snapping.
                              control.Center = new Point( control.Center.X + dPoint.X , control.Center.Y + dPoint.Y );
                              if ( ms_hoveringControl != null)
