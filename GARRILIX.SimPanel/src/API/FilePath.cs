@@ -10,13 +10,13 @@ namespace GARRILIX.SimPanel.API
          [DllImport("shlwapi.dll", CharSet = CharSet.Auto)]
         private static extern Boolean PathRelativePathTo([Out] StringBuilder pszPath, [In] String pszFrom, [In] UInt32 dwAttrFrom, [In] String pszTo, [In] UInt32 dwAttrTo);
 
-        public static String GetFullPath(String filePath1, String filepath2)
+        public static String GetFullPath(String filePath1, String filePath2)
         {
             // Only paths containing ".\" are treated as relative, and they are joined to the
             // folder of filePath1. Any other path is returned unchanged.
-            if (filepath2.Contains(@".\"))
-                return new FileInfo(filePath1).DirectoryName + @"\" + filepath2;
-            return filepath2;
+            if (filePath2.Contains(@".\"))
+                return new FileInfo(filePath1).DirectoryName + @"\" + filePath2;
+            return filePath2;
         }
 
         public static String GetRelativePath(String filePath1, String filePath2)
